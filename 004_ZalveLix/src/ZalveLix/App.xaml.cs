@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ZalveLix
+{
+    public partial class App : Application
+    {
+    }
+}
