@@ -198,9 +198,7 @@ namespace LEDPanelControl
             if (sp.Children.Count % mNumberLEDsPerRow == 0)
             {
                 sp = new StackPanel();
-                // sp is already the new, empty panel here, so Children.Count is 0 and this
-                // expression evaluates to 1.
-                sp.Name = string.Format("LEDRow{0}", sp.Children.Count/mNumberLEDsPerRow + 1);
+                sp.Name = string.Format("LEDRow{0}", LEDStackPanel.Children.Count + 1);
                 sp.Orientation = this.mOrientation;
                 LEDStackPanel.Children.Add(sp);
             }
@@ -211,8 +209,8 @@ namespace LEDPanelControl
             if (displayname == "")
                 led.LEDLabel = name;
             else led.LEDLabel = displayname;
-            led.LED.Color = color;
-            led.LED.LEDStatus = state;
+            led.LED.Color = (LEDControl.LEDColor)color;
+            led.LED.LEDStatus = (LEDControl.LEDState)state;
             led.DataContext = led;
             sp.Children.Add(led);
             mLEDIndicators.Add(led);
@@ -279,7 +277,7 @@ namespace LEDPanelControl
         }
 
         /// <summary>
-        /// Flips every LED with this name. Any state other than OFF, including FLASH, becomes OFF.
+        /// Flips every LED with this name. Any state other than OFF, including BLINK, becomes OFF.
         /// </summary>
         public void ToggleLED(string ledName)
         {
@@ -336,7 +334,7 @@ namespace LEDPanelControl
                     else if (        (ledState.ToUpper() == "FLASH")
                             ||       (ledState.ToUpper() == "BLINK"))
                     {
-                        led.LED.LEDStatus = LEDControl.LEDState.FLASH;
+                        led.LED.LEDStatus = LEDControl.LEDState.BLINK;
                     }                    
                 }
             }
@@ -362,7 +360,7 @@ namespace LEDPanelControl
         {
             foreach (LEDIndicator led in mLEDIndicators)
             {                
-                led.LED.LEDStatus = LEDControl.LEDState.FLASH;
+                led.LED.LEDStatus = LEDControl.LEDState.BLINK;
             }
         }
 

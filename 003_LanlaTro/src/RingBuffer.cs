@@ -130,8 +130,7 @@ namespace LanlaTro
         // Peek at the next value in the buffer
         public byte Peek()
         {
-            // Offset 1 skips the byte at the read position; Read() returns that byte instead.
-            return Peek(1);
+            return Peek(0);
         }
 
         // Allow the user to specify buffer offset
