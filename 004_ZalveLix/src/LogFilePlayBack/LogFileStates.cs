@@ -11,6 +11,7 @@ namespace LogFilePlayBack
         Playing,
         Paused,
         Stopped,
-        Done
+        Done,
+        Starting
     }
 }

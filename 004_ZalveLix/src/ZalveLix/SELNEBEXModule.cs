@@ -16,7 +16,7 @@ using System.Text;
 using System.Windows.Controls;
 using LogFilePlayBack;
 using System.Drawing;
-using LED.LEDControl;
+using static LED.LEDControl;
 namespace ZalveLix
 {
     /// <summary>
@@ -842,7 +842,7 @@ namespace ZalveLix
             // (bits 0-1), DoorOpen 0, then 1, then 2 for the next pairs. On and Blinking both
             // count as active.
             LEDDataSet[(int)LEDPosition.DoorClose].State = (LEDState)((ledData[2] >> 0) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.DoorClose].State == LEDState.On || LEDDataSet[(int)LEDPosition.DoorClose].State == LEDState.Blinking)
+            if (LEDDataSet[(int)LEDPosition.DoorClose].State == LEDState.ON || LEDDataSet[(int)LEDPosition.DoorClose].State == LEDState.BLINK)
             {
                 mDoorClose = true;
             }
@@ -851,7 +851,7 @@ namespace ZalveLix
                 mDoorClose = false;
             }
             LEDDataSet[(int)LEDPosition.DoorOpen].State = (LEDState)((ledData[2] >> 2) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.DoorOpen].State == LEDState.On || LEDDataSet[(int)LEDPosition.DoorOpen].State == LEDState.Blinking)
+            if (LEDDataSet[(int)LEDPosition.DoorOpen].State == LEDState.ON || LEDDataSet[(int)LEDPosition.DoorOpen].State == LEDState.BLINK)
             {
                 mDoorOpen = true;
             }
@@ -861,7 +861,7 @@ namespace ZalveLix
             }
             // This flag is inverted: an active Door Disabled LED means the door is not enabled.
             LEDDataSet[(int)LEDPosition.DoorDisabled].State = (LEDState)((ledData[4] >> 0) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.DoorDisabled].State == LEDState.On || LEDDataSet[(int)LEDPosition.DoorDisabled].State == LEDState.Blinking)
+            if (LEDDataSet[(int)LEDPosition.DoorDisabled].State == LEDState.ON || LEDDataSet[(int)LEDPosition.DoorDisabled].State == LEDState.BLINK)
             {
                 mDoorEnable = false;
             }
@@ -870,7 +870,7 @@ namespace ZalveLix
                 mDoorEnable = true;
             }
             LEDDataSet[(int)LEDPosition.BTSIStatus].State = (LEDState)((ledData[4] >> 2) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.BTSIStatus].State == LEDState.On || LEDDataSet[(int)LEDPosition.BTSIStatus].State == LEDState.Blinking)
+            if (LEDDataSet[(int)LEDPosition.BTSIStatus].State == LEDState.ON || LEDDataSet[(int)LEDPosition.BTSIStatus].State == LEDState.BLINK)
             {
                 mBTSIEnabled = true;
             }
@@ -879,7 +879,7 @@ namespace ZalveLix
                 mBTSIEnabled = false;
             }
             LEDDataSet[(int)LEDPosition.IgnitionSwitch].State = (LEDState)((ledData[5] >> 6) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.IgnitionSwitch].State == LEDState.On || LEDDataSet[(int)LEDPosition.IgnitionSwitch].State == LEDState.Blinking)
+            if (LEDDataSet[(int)LEDPosition.IgnitionSwitch].State == LEDState.ON || LEDDataSet[(int)LEDPosition.IgnitionSwitch].State == LEDState.BLINK)
             {
                 mIgnitionOn = true;
             }
@@ -898,7 +898,7 @@ namespace ZalveLix
             {
                 LEDDataSet[(int)LEDPosition.RampActivity].ActiveColor = LEDDataSet[(int)LEDPosition.RampActivity].OtherColor;
             }
-            if (LEDDataSet[(int)LEDPosition.RampActivity].State == LEDState.On || LEDDataSet[(int)LEDPosition.RampActivity].State == LEDState.Blinking)
+            if (LEDDataSet[(int)LEDPosition.RampActivity].State == LEDState.ON || LEDDataSet[(int)LEDPosition.RampActivity].State == LEDState.BLINK)
             {
                 mRampMotorActivity = true;
                 // Compared case-insensitively, so the configured colour names decide direction.
@@ -924,7 +924,7 @@ namespace ZalveLix
             // The RampOut LED sets mRampIn and the RampIn LED sets mRampOut. The kneel pairs below
             // map in the same crossed way.
             LEDDataSet[(int)LEDPosition.RampOut].State = (LEDState)((ledData[2] >> 4) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.RampOut].State == LEDState.On || LEDDataSet[(int)LEDPosition.RampOut].State == LEDState.Blinking)
+            if (LEDDataSet[(int)LEDPosition.RampOut].State == LEDState.ON || LEDDataSet[(int)LEDPosition.RampOut].State == LEDState.BLINK)
             {
                 mRampIn = true;
             }
@@ -933,7 +933,7 @@ namespace ZalveLix
                 mRampIn = false;
             }
             LEDDataSet[(int)LEDPosition.RampIn].State = (LEDState)((ledData[2] >> 6) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.RampIn].State == LEDState.On || LEDDataSet[(int)LEDPosition.RampIn].State == LEDState.Blinking)
+            if (LEDDataSet[(int)LEDPosition.RampIn].State == LEDState.ON || LEDDataSet[(int)LEDPosition.RampIn].State == LEDState.BLINK)
             {
                 mRampOut = true;
             }
@@ -942,7 +942,7 @@ namespace ZalveLix
                 mRampOut = false;
             }
             LEDDataSet[(int)LEDPosition.RampDisabled].State = (LEDState)((ledData[3] >> 4) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.RampDisabled].State == LEDState.On || LEDDataSet[(int)LEDPosition.RampDisabled].State == LEDState.Blinking)
+            if (LEDDataSet[(int)LEDPosition.RampDisabled].State == LEDState.ON || LEDDataSet[(int)LEDPosition.RampDisabled].State == LEDState.BLINK)
             {
                 mRampEnable = true;
             }
@@ -951,7 +951,7 @@ namespace ZalveLix
                 mRampEnable = false;
             }
             LEDDataSet[(int)LEDPosition.SwitchStatus].State = (LEDState)((ledData[4] >> 4) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.SwitchStatus].State == LEDState.On || LEDDataSet[(int)LEDPosition.SwitchStatus].State == LEDState.Blinking)
+            if (LEDDataSet[(int)LEDPosition.SwitchStatus].State == LEDState.ON || LEDDataSet[(int)LEDPosition.SwitchStatus].State == LEDState.BLINK)
             {
                 mSwitch = true;
             }
@@ -960,7 +960,7 @@ namespace ZalveLix
                 mSwitch = false;
             }
             LEDDataSet[(int)LEDPosition.EncoderStatus].State = (LEDState)((ledData[6] >> 0) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.EncoderStatus].State == LEDState.On || LEDDataSet[(int)LEDPosition.EncoderStatus].State == LEDState.Blinking)
+            if (LEDDataSet[(int)LEDPosition.EncoderStatus].State == LEDState.ON || LEDDataSet[(int)LEDPosition.EncoderStatus].State == LEDState.BLINK)
             {
                 mEncoderActivity = true;
             }
@@ -978,7 +978,7 @@ namespace ZalveLix
             {
                 LEDDataSet[(int)LEDPosition.KneelActivity].ActiveColor = LEDDataSet[(int)LEDPosition.KneelActivity].OtherColor;
             }
-            if (LEDDataSet[(int)LEDPosition.KneelActivity].State == LEDState.On || LEDDataSet[(int)LEDPosition.KneelActivity].State == LEDState.Blinking)
+            if (LEDDataSet[(int)LEDPosition.KneelActivity].State == LEDState.ON || LEDDataSet[(int)LEDPosition.KneelActivity].State == LEDState.BLINK)
             {
                 mKneelMotorActivity = true;
                 if (LEDDataSet[(int)LEDPosition.KneelActivity].ActiveColor.ToUpper() == "GREEN")
@@ -1000,7 +1000,7 @@ namespace ZalveLix
                 mKneelDirection = MotorDirection.None;
             }
             LEDDataSet[(int)LEDPosition.KneelDown].State = (LEDState)((ledData[3] >> 0) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.KneelDown].State == LEDState.On || LEDDataSet[(int)LEDPosition.KneelDown].State == LEDState.Blinking)
+            if (LEDDataSet[(int)LEDPosition.KneelDown].State == LEDState.ON || LEDDataSet[(int)LEDPosition.KneelDown].State == LEDState.BLINK)
             {
                 mKneelUp = true;
             }
@@ -1009,7 +1009,7 @@ namespace ZalveLix
                 mKneelUp = false;
             }
             LEDDataSet[(int)LEDPosition.KneelUp].State = (LEDState)((ledData[3] >> 2) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.KneelUp].State == LEDState.On || LEDDataSet[(int)LEDPosition.KneelUp].State == LEDState.Blinking)
+            if (LEDDataSet[(int)LEDPosition.KneelUp].State == LEDState.ON || LEDDataSet[(int)LEDPosition.KneelUp].State == LEDState.BLINK)
             {
                 mKneelDown = true;
             }
@@ -1018,7 +1018,7 @@ namespace ZalveLix
                 mKneelDown = false;
             }
             LEDDataSet[(int)LEDPosition.KneelDisabled].State = (LEDState)((ledData[3] >> 6) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.KneelDisabled].State == LEDState.On || LEDDataSet[(int)LEDPosition.KneelDisabled].State == LEDState.Blinking)
+            if (LEDDataSet[(int)LEDPosition.KneelDisabled].State == LEDState.ON || LEDDataSet[(int)LEDPosition.KneelDisabled].State == LEDState.BLINK)
             {
                 mKneelEnable = true;
             }
@@ -1027,7 +1027,7 @@ namespace ZalveLix
                 mKneelEnable = false;
             }
             LEDDataSet[(int)LEDPosition.V12Status].State = (LEDState)((ledData[4] >> 6) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.V12Status].State == LEDState.On || LEDDataSet[(int)LEDPosition.V12Status].State == LEDState.Blinking)
+            if (LEDDataSet[(int)LEDPosition.V12Status].State == LEDState.ON || LEDDataSet[(int)LEDPosition.V12Status].State == LEDState.BLINK)
             {
                 m12Volts = true;
             }
@@ -1036,7 +1036,7 @@ namespace ZalveLix
                 m12Volts = false;
             }
             LEDDataSet[(int)LEDPosition.OverCurrent].State = (LEDState)((ledData[6] >> 2) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.OverCurrent].State == LEDState.On || LEDDataSet[(int)LEDPosition.OverCurrent].State == LEDState.Blinking)
+            if (LEDDataSet[(int)LEDPosition.OverCurrent].State == LEDState.ON || LEDDataSet[(int)LEDPosition.OverCurrent].State == LEDState.BLINK)
             {
                 mOverCurrent = true;
             }
@@ -1045,7 +1045,7 @@ namespace ZalveLix
                 mOverCurrent = false;
             }
             LEDDataSet[(int)LEDPosition.FaultStatus].State = (LEDState)((ledData[5] >> 0) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.FaultStatus].State == LEDState.On || LEDDataSet[(int)LEDPosition.FaultStatus].State == LEDState.Blinking)
+            if (LEDDataSet[(int)LEDPosition.FaultStatus].State == LEDState.ON || LEDDataSet[(int)LEDPosition.FaultStatus].State == LEDState.BLINK)
             {
                 mFault = true;
             }
@@ -1073,7 +1073,7 @@ namespace ZalveLix
                 {
                     case "Ramp_Out":
                         d.State = (LEDState)((ledData[2] >> 6) & 0x03);
-                        if (d.State == LEDState.On || d.State == LEDState.Blinking)
+                        if (d.State == LEDState.ON || d.State == LEDState.BLINK)
                         {
                             mRampOut = true;
                         }
@@ -1084,7 +1084,7 @@ namespace ZalveLix
                         break;
                     case "Ramp_In":
                         d.State = (LEDState)((ledData[2] >> 4) & 0x03);                        
-                        if (d.State == LEDState.On || d.State == LEDState.Blinking)
+                        if (d.State == LEDState.ON || d.State == LEDState.BLINK)
                         {
                             mRampIn = true;
                         }
@@ -1095,7 +1095,7 @@ namespace ZalveLix
                         break;
                     case "Door_Open":
                         d.State = (LEDState)((ledData[2] >> 2) & 0x03);
-                        if (d.State == LEDState.On || d.State == LEDState.Blinking)
+                        if (d.State == LEDState.ON || d.State == LEDState.BLINK)
                         {
                             mDoorOpen = true;
                         }
@@ -1106,7 +1106,7 @@ namespace ZalveLix
                         break;
                     case "Door_Closed":
                         d.State = (LEDState)((ledData[2] >> 0) & 0x03);
-                        if (d.State == LEDState.On || d.State == LEDState.Blinking)
+                        if (d.State == LEDState.ON || d.State == LEDState.BLINK)
                         {
                             mDoorClose = true;
                         }
@@ -1117,7 +1117,7 @@ namespace ZalveLix
                         break;
                     case "Kneel_Enabled":
                         d.State = (LEDState)((ledData[3] >> 6) & 0x03);
-                        if (d.State == LEDState.On || d.State == LEDState.Blinking)
+                        if (d.State == LEDState.ON || d.State == LEDState.BLINK)
                         {
                             mKneelEnable = true;
                         }
@@ -1128,7 +1128,7 @@ namespace ZalveLix
                         break;
                     case "Ramp_Enabled":
                         d.State = (LEDState)((ledData[3] >> 4) & 0x03);
-                        if (d.State == LEDState.On || d.State == LEDState.Blinking)
+                        if (d.State == LEDState.ON || d.State == LEDState.BLINK)
                         {
                             mRampEnable = true;
                         }
@@ -1139,7 +1139,7 @@ namespace ZalveLix
                         break;
                     case "Kneel_Down":
                         d.State = (LEDState)((ledData[3] >> 2) & 0x03);
-                        if (d.State == LEDState.On || d.State == LEDState.Blinking)
+                        if (d.State == LEDState.ON || d.State == LEDState.BLINK)
                         {
                             mKneelDown = true;
                         }
@@ -1150,7 +1150,7 @@ namespace ZalveLix
                         break;
                     case "Kneel_Up":
                         d.State = (LEDState)((ledData[3] >> 0) & 0x03);
-                        if (d.State == LEDState.On || d.State == LEDState.Blinking)
+                        if (d.State == LEDState.ON || d.State == LEDState.BLINK)
                         {
                             mKneelUp = true;
                         }
@@ -1161,7 +1161,7 @@ namespace ZalveLix
                         break;
                     case "V12":
                         d.State = (LEDState)((ledData[4] >> 6) & 0x03);
-                        if (d.State == LEDState.On || d.State == LEDState.Blinking)
+                        if (d.State == LEDState.ON || d.State == LEDState.BLINK)
                         {
                             m12Volts = true;
                         }
@@ -1172,7 +1172,7 @@ namespace ZalveLix
                         break;
                     case "Switch":
                         d.State = (LEDState)((ledData[4] >> 4) & 0x03);
-                        if (d.State == LEDState.On || d.State == LEDState.Blinking)
+                        if (d.State == LEDState.ON || d.State == LEDState.BLINK)
                         {
                             mSwitch = true;
                         }
@@ -1183,7 +1183,7 @@ namespace ZalveLix
                         break;
                     case "BTSI_Enabled":
                         d.State = (LEDState)((ledData[4] >> 2) & 0x03);
-                        if (d.State == LEDState.On || d.State == LEDState.Blinking)
+                        if (d.State == LEDState.ON || d.State == LEDState.BLINK)
                         {
                             mBTSIEnabled = true;
                         }
@@ -1194,7 +1194,7 @@ namespace ZalveLix
                         break;
                     case "Door_Disabled":
                         d.State = (LEDState)((ledData[4] >> 0) & 0x03);
-                        if (d.State == LEDState.On || d.State == LEDState.Blinking)
+                        if (d.State == LEDState.ON || d.State == LEDState.BLINK)
                         {
                             mDoorEnable = false;
                         }
@@ -1205,7 +1205,7 @@ namespace ZalveLix
                         break;
                     case "Ign_On":
                         d.State = (LEDState)((ledData[5] >> 6) & 0x03);
-                        if (d.State == LEDState.On || d.State == LEDState.Blinking)
+                        if (d.State == LEDState.ON || d.State == LEDState.BLINK)
                         {
                             mIgnitionOn = true;
                         }
@@ -1224,7 +1224,7 @@ namespace ZalveLix
                         {
                             d.ActiveColor = d.OtherColor;
                         }  
-                        if (d.State == LEDState.On || d.State == LEDState.Blinking)
+                        if (d.State == LEDState.ON || d.State == LEDState.BLINK)
                         {
                             mRampMotorActivity = true;
                             if (d.ActiveColor.ToUpper() == "GREEN")
@@ -1256,7 +1256,7 @@ namespace ZalveLix
                         {
                             d.ActiveColor = d.OtherColor;
                         }  
-                        if (d.State == LEDState.On || d.State == LEDState.Blinking)
+                        if (d.State == LEDState.ON || d.State == LEDState.BLINK)
                         {
                             mKneelMotorActivity = true;
                             if (d.ActiveColor.ToUpper() == "GREEN")
@@ -1280,7 +1280,7 @@ namespace ZalveLix
                         break;
                     case "Fault":
                         d.State = (LEDState)((ledData[5] >> 0) & 0x03);
-                        if (d.State == LEDState.On || d.State == LEDState.Blinking)
+                        if (d.State == LEDState.ON || d.State == LEDState.BLINK)
                         {
                             mFault = true;
                         }
@@ -1291,7 +1291,7 @@ namespace ZalveLix
                         break;
                     case "Over_Current":
                         d.State = (LEDState)((ledData[6] >> 2) & 0x03);
-                        if (d.State == LEDState.On || d.State == LEDState.Blinking)
+                        if (d.State == LEDState.ON || d.State == LEDState.BLINK)
                         {
                             mOverCurrent = true;
                         }
@@ -1302,7 +1302,7 @@ namespace ZalveLix
                         break;
                     case "Encoder_Activity":
                         d.State = (LEDState)((ledData[6] >> 0) & 0x03);
-                        if (d.State == LEDState.On || d.State == LEDState.Blinking)
+                        if (d.State == LEDState.ON || d.State == LEDState.BLINK)
                         {
                             mEncoderActivity = true;
                         }

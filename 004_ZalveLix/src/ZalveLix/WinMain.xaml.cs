@@ -22,6 +22,7 @@ using Microsoft.Research.DynamicDataDisplay.Charts;
 using Microsoft.Research.DynamicDataDisplay.ViewportRestrictions;
 
 using LED; 
+using ZalveLix._Utility;
  
 
 using System.Windows.Data;
@@ -949,7 +950,7 @@ namespace ZalveLix
                                             newLEDData.ActiveColor = newLEDData.Color;
                                             newLEDData.State = LEDControl.LEDState.OFF;
                                             newLEDData.OtherColor = xmlChildElem.Attributes["OtherColor"].Value;
-                                            LEDPanelControl.LEDPanel.LEDColor ledColor = LEDPanelControl.LEDPanel.LEDColor.WHITE;
+                                            LEDPanelControl.LEDPanel.LEDColor ledColor = LEDPanelControl.LEDPanel.LEDColor.None;
                                             // The Color attribute has to name a LEDColor member
                                             // exactly, because Enum.Parse is case-sensitive here;
                                             // otherwise the load throws.
@@ -3088,7 +3089,7 @@ namespace ZalveLix
             mKneelMotorDataX = 0;
             txtVisitNotes.Text = "";
 
-            mSELNEBEXModule.OpenLogFile(DataLogFile, (uint)LogFilePlayBack.PlaybackSpeed.Normal);
+            mSELNEBEXModule.OpenLogFile(DataLogFile, (int)LogFilePlayBack.PlaybackSpeed.Normal);
             lblLogFile.Content = string.Format("Viewing Log File: {0}", DataLogFile);
         }
          

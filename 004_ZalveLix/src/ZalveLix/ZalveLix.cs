@@ -14,7 +14,6 @@ using Microsoft.Research.DynamicDataDisplay;
 using Microsoft.Research.DynamicDataDisplay.DataSources;
 using System.Xml.Serialization;
 using ZalveLix;
-using CylenorUsb;
 
 namespace ZalveLix
 {
