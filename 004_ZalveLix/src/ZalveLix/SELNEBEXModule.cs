@@ -921,10 +921,8 @@ namespace ZalveLix
                 mRampMotorActivity = false;
                 mRampDirection = MotorDirection.None;
             }
-            // The RampOut LED sets mRampIn and the RampIn LED sets mRampOut. The kneel pairs below
-            // map in the same crossed way.
-            LEDDataSet[(int)LEDPosition.RampOut].State = (LEDState)((ledData[2] >> 4) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.RampOut].State == LEDState.ON || LEDDataSet[(int)LEDPosition.RampOut].State == LEDState.BLINK)
+            LEDDataSet[(int)LEDPosition.RampIn].State = (LEDState)((ledData[2] >> 4) & 0x03);
+            if (LEDDataSet[(int)LEDPosition.RampIn].State == LEDState.ON || LEDDataSet[(int)LEDPosition.RampIn].State == LEDState.BLINK)
             {
                 mRampIn = true;
             }
@@ -932,8 +930,8 @@ namespace ZalveLix
             {
                 mRampIn = false;
             }
-            LEDDataSet[(int)LEDPosition.RampIn].State = (LEDState)((ledData[2] >> 6) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.RampIn].State == LEDState.ON || LEDDataSet[(int)LEDPosition.RampIn].State == LEDState.BLINK)
+            LEDDataSet[(int)LEDPosition.RampOut].State = (LEDState)((ledData[2] >> 6) & 0x03);
+            if (LEDDataSet[(int)LEDPosition.RampOut].State == LEDState.ON || LEDDataSet[(int)LEDPosition.RampOut].State == LEDState.BLINK)
             {
                 mRampOut = true;
             }
@@ -999,8 +997,8 @@ namespace ZalveLix
                 mKneelMotorActivity = false;
                 mKneelDirection = MotorDirection.None;
             }
-            LEDDataSet[(int)LEDPosition.KneelDown].State = (LEDState)((ledData[3] >> 0) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.KneelDown].State == LEDState.ON || LEDDataSet[(int)LEDPosition.KneelDown].State == LEDState.BLINK)
+            LEDDataSet[(int)LEDPosition.KneelUp].State = (LEDState)((ledData[3] >> 0) & 0x03);
+            if (LEDDataSet[(int)LEDPosition.KneelUp].State == LEDState.ON || LEDDataSet[(int)LEDPosition.KneelUp].State == LEDState.BLINK)
             {
                 mKneelUp = true;
             }
@@ -1008,8 +1006,8 @@ namespace ZalveLix
             {
                 mKneelUp = false;
             }
-            LEDDataSet[(int)LEDPosition.KneelUp].State = (LEDState)((ledData[3] >> 2) & 0x03);
-            if (LEDDataSet[(int)LEDPosition.KneelUp].State == LEDState.ON || LEDDataSet[(int)LEDPosition.KneelUp].State == LEDState.BLINK)
+            LEDDataSet[(int)LEDPosition.KneelDown].State = (LEDState)((ledData[3] >> 2) & 0x03);
+            if (LEDDataSet[(int)LEDPosition.KneelDown].State == LEDState.ON || LEDDataSet[(int)LEDPosition.KneelDown].State == LEDState.BLINK)
             {
                 mKneelDown = true;
             }
