@@ -1544,8 +1544,18 @@ namespace ZalveLix
                 ParseLogFileData(e.LogFileLine);
             }            
         }
+        /// <summary>
+        /// Writes SnapshotDataSet with XmlSerializer to a new Snapshot_{Ticks}.xml in the log folder,
+        /// %LocalAppData%\SELNEBEX, which is created when missing.
+        /// </summary>
         public void ExportSnapshotData()
         {
+            string logPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + "\\SELNEBEX";
+            if (!Directory.Exists(logPath)) { Directory.CreateDirectory(logPath); }
+            using (StreamWriter writer = new StreamWriter(string.Format("{0}\\Snapshot_{1}.xml", logPath, DateTime.Now.Ticks)))
+            {
+                new System.Xml.Serialization.XmlSerializer(typeof(ObservableCollection<SnapshotData>)).Serialize(writer, mSnapshotDataSet);
+            }
         }
 
 

@@ -1183,7 +1183,8 @@ namespace ZalveLix
 
         /// <summary>
         /// The summary file name contains Ticks, so two tests with the same name never share a
-        /// file. The file itself is created by the first AppendAllText, not by the Exists branch.
+        /// file. When the cycle log already exists the summary file is created empty and closed at
+        /// once, so the appends below can open it; otherwise the first append creates it.
         /// </summary>
         public void CreateCycleLogSummaryFile()
         {
@@ -1198,7 +1199,7 @@ namespace ZalveLix
             {
                 if (!System.IO.Directory.Exists(mLogPath)) { System.IO.Directory.CreateDirectory(mLogPath); }
                 mCycleLogSummaryFile = string.Format("{0}\\CycleLogSummary_{1}_{2}.log", mLogPath, txtCycleTestName.Text, DateTime.Now.Ticks);
-                System.IO.File.Create(mCycleLogSummaryFile);
+                System.IO.File.Create(mCycleLogSummaryFile).Close();
             }
             AppendCycleLogSummary(string.Format("Started at: {0:yyyy/MM/dd hh:mm:ss}", System.DateTime.Now), ApplicationLogFormat.Normal);
             AppendCycleLogSummary(string.Format("Logging Rate: {0}", mSELNEBEXModule.TesterPresentSignalCycle), ApplicationLogFormat.Normal);
@@ -2159,7 +2160,7 @@ namespace ZalveLix
                 else if (e.Message.Contains("Jump To APP sent to VMIQ"))
                 {
                     MessageBox.Show("Reflash complete!" + Environment.NewLine + "Please hold the reset button the the VMIQ for 2 seconds before continuing.", "Success!", MessageBoxButton.OK, MessageBoxImage.Information);
-                    btnClose3_Click(this, null);
+                    this.Dispatcher.Invoke(DispatcherPriority.Normal, (Action)(() => btnClose3_Click(this, null)));
                 }
                 #endregion
                 this.Dispatcher.Invoke(DispatcherPriority.Normal,
