@@ -116,7 +116,7 @@ namespace LanlaTro
         public event ConnectionLostHandler ConnectionLost;
         public event ConnectionReconnectHandler ConnectionReconnect;
 
-        private string mPortName;
+        private string mPortName = "";
         public string PortName { get { return mPortName; } set { mPortName = value; } }
         #endregion
 

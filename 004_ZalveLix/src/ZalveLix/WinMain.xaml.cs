@@ -521,8 +521,7 @@ namespace ZalveLix
         }
 
         /// <summary>
-        /// Asks only for Battery_Voltage. HexID keeps its value once it has been found, so every
-        /// parameter after it in the set resends the same request, each followed by a sleep.
+        /// Asks only for Battery_Voltage.
         /// </summary>
         private void UpdatePeriodicParameters()
         {
@@ -540,6 +539,7 @@ namespace ZalveLix
                     mSELNEBEXModule.LanlaTroInterface.SendReadDataByIDReq(HexID);
                     AppendAppLog(ApplicationLogType.Info, "Read Data(" + HexID + ") has been requested.");
                     Thread.Sleep(mThreadSleepTime * 2);
+                    break;
                 }
             }
 
@@ -2046,8 +2046,8 @@ namespace ZalveLix
                         }
                         else if (message[0].Contains("Bootloader Version"))
                         {
-                            mDataLogItem.SoftwareVersion = message[message.Length - 1];
-                            UpdateParameterValue("Bootloader_Version_Number", mDataLogItem.SoftwareVersion);
+                            mDataLogItem.BootloaderVersion = message[message.Length - 1];
+                            UpdateParameterValue("Bootloader_Version_Number", mDataLogItem.BootloaderVersion);
                         }
                         else if (message[0].Contains("Ramp Service"))
                         {
@@ -2056,10 +2056,8 @@ namespace ZalveLix
                         }
                         else if (message[0].Contains("Ramp Life"))
                         {
-                            // The lifetime count is written into RampServiceCount, overwriting the
-                            // service value held in mDataLogItem.
-                            mDataLogItem.RampServiceCount = message[message.Length - 1];
-                            UpdateParameterValue("Lifetime_Ramp_Cycle_Count", mDataLogItem.RampServiceCount);
+                            mDataLogItem.RampLifeCount = message[message.Length - 1];
+                            UpdateParameterValue("Lifetime_Ramp_Cycle_Count", mDataLogItem.RampLifeCount);
                         }
                         else if (message[0].Contains("Kneel Service"))
                         {
@@ -2068,8 +2066,8 @@ namespace ZalveLix
                         }
                         else if (message[0].Contains("Kneel Life"))
                         {
-                            mDataLogItem.KneelServiceCount = message[message.Length - 1];
-                            UpdateParameterValue("Lifetime_Kneel_Cycle_Count", mDataLogItem.KneelServiceCount);
+                            mDataLogItem.KneelLifeCount = message[message.Length - 1];
+                            UpdateParameterValue("Lifetime_Kneel_Cycle_Count", mDataLogItem.KneelLifeCount);
                         }
                     }));
                 }
@@ -2925,7 +2923,7 @@ namespace ZalveLix
 
         private void about_Closed(object sender, EventArgs e)
         {
-            if (tbParamData.SelectedIndex == 5)
+            if (tbParamData.SelectedIndex == 7)
                 tbParamData.SelectedIndex = mLastIndexBeforeAbout;
         }
 
@@ -3510,7 +3508,7 @@ namespace ZalveLix
                 autoTestRampCount = 0;
                 autoTestKneelCount = 0;
 
-                if (!CycleLog)
+                if (CycleLog)
                 {
                     AppendCycleLog(ApplicationLogType.Info, "Cycle Test Data Log has been started.");
                 }
@@ -3577,7 +3575,7 @@ namespace ZalveLix
                        System.IO.File.Delete(mCycleLogFile);
                        CreateCycleLogFile();
                    }
-                   else if (((e.CycleTestState == Classes.CycleTest.CycleTestStates.Completed_ERROR) && (e.CycleTestState == Classes.CycleTest.CycleTestStates.Error)))
+                   else if (((e.CycleTestState == Classes.CycleTest.CycleTestStates.Completed_ERROR) || (e.CycleTestState == Classes.CycleTest.CycleTestStates.Error)))
                    {
                        CreateCycleLogFile();
                    }

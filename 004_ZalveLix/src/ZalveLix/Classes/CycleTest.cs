@@ -106,8 +106,8 @@ namespace ZalveLix.Classes
         }
 
         /// <summary>
-        /// Only sets a flag; the worker thread notices it on its next pass and reports
-        /// StoppedByUser. The loop is ended by a later state check, not by this call.
+        /// Only sets a flag; the worker thread notices it on its next pass, reports StoppedByUser
+        /// and ends its loop.
         /// </summary>
         public void StopTestCycles()
         {
@@ -277,6 +277,7 @@ namespace ZalveLix.Classes
                         // These states end the loop. The event is raised here as well as on the
                         // state change below, so listeners can see the same final state twice.
                         case CycleTestStates.Timeout:
+                        case CycleTestStates.StoppedByUser:
                         case CycleTestStates.Completed_OK:
                         case CycleTestStates.Completed_ERROR:
                             mCycleTestIsRunning = false;
