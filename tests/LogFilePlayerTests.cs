@@ -45,6 +45,15 @@ namespace ZalveLix.Tests
             return false;
         }
 
+        // Starts playback with the given wait between lines and returns once some lines are in.
+        private void StartAndWaitForLines(int baseSpeed, int lines)
+        {
+            mPlayer.PlaybackBaseSpeed = baseSpeed;
+            mPlayer.StartLogFile();
+            while (LineCount < lines)
+                Thread.Sleep(5);
+        }
+
         [Fact]
         public void PlaysEveryLineInOrderThenIsDone()
         {
@@ -58,10 +67,7 @@ namespace ZalveLix.Tests
         [Fact]
         public void PauseHoldsTheLinesAndResumeGoesOn()
         {
-            mPlayer.PlaybackBaseSpeed = 40;
-            mPlayer.StartLogFile();
-            while (LineCount < 2)
-                Thread.Sleep(5);
+            StartAndWaitForLines(40, 2);
             mPlayer.PauseLogFile();
             Thread.Sleep(100);
             int held = LineCount;
@@ -78,10 +84,7 @@ namespace ZalveLix.Tests
         [Fact]
         public void StopEndsPlaybackWithStopped()
         {
-            mPlayer.PlaybackBaseSpeed = 40;
-            mPlayer.StartLogFile();
-            while (LineCount < 2)
-                Thread.Sleep(5);
+            StartAndWaitForLines(40, 2);
             mPlayer.StopLogFile();
             Thread.Sleep(300);
 
@@ -92,10 +95,7 @@ namespace ZalveLix.Tests
         [Fact]
         public void FinishLoadingDeliversTheRestAtOnce()
         {
-            mPlayer.PlaybackBaseSpeed = 60000;
-            mPlayer.StartLogFile();
-            while (LineCount < 1)
-                Thread.Sleep(5);
+            StartAndWaitForLines(60000, 1);
             mPlayer.FinishLoading();
 
             Assert.True(WaitFor(LogFileStates.Done));
