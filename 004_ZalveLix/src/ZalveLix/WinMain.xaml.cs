@@ -278,7 +278,7 @@ namespace ZalveLix
             //create the SELNEBEXModule object
             try
             {
-                mSELNEBEXModule = new SELNEBEXModule(6, Orientation.Vertical, SELNEBEXModule.LanlaTroType.USB);
+                mSELNEBEXModule = new SELNEBEXModule(6, Orientation.Horizontal, SELNEBEXModule.LanlaTroType.USB);
             }
             catch (Exception ex)
             {
@@ -2158,7 +2158,7 @@ namespace ZalveLix
                 else if (e.Message.Contains("Jump To APP sent to VMIQ"))
                 {
                     MessageBox.Show("Reflash complete!" + Environment.NewLine + "Please hold the reset button the the VMIQ for 2 seconds before continuing.", "Success!", MessageBoxButton.OK, MessageBoxImage.Information);
-                    this.Dispatcher.Invoke(DispatcherPriority.Normal, (Action)(() => btnClose3_Click(this, null)));
+                    this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => btnClose3_Click(this, null)));
                 }
                 #endregion
                 this.Dispatcher.Invoke(DispatcherPriority.Normal,
@@ -2935,9 +2935,9 @@ namespace ZalveLix
         private void Value_TextChanged(object sender, TextChangedEventArgs e)
         {
             TextBox valueTextBox = sender as TextBox;
-            // Skips the write when the text equals the VIN already loaded, which avoids rewriting
-            // the VIN while the bound value is being filled.
-            if (valueTextBox.Text == mDataLogItem.VIN)
+            // Skips the write when the text equals the VIN already loaded in the bound value, which
+            // avoids rewriting the VIN while the bound value is being filled.
+            if (valueTextBox.Text == (valueTextBox.Tag as ParamData).Value)
                 return;
             if ((valueTextBox.Tag as ParamData).Name.ToLower() == "vin")
             {
@@ -3580,8 +3580,9 @@ namespace ZalveLix
                        CreateCycleLogFile();
                    }
 
-                   if (e.CycleTestState == Classes.CycleTest.CycleTestStates.Completed_ERROR || e.CycleTestState == Classes.CycleTest.CycleTestStates.Completed_OK || e.CycleTestState == Classes.CycleTest.CycleTestStates.StoppedByUser)
+                   if (e.CycleTestState == Classes.CycleTest.CycleTestStates.Completed_ERROR || e.CycleTestState == Classes.CycleTest.CycleTestStates.Completed_OK || e.CycleTestState == Classes.CycleTest.CycleTestStates.StoppedByUser || e.CycleTestState == Classes.CycleTest.CycleTestStates.Timeout)
                    {
+                       mMotorDataReq = true;
                        //since data log file complete, set CycleLog to false to not create another log file 
                        CycleLog = false;
                        numberCyclesText.IsEnabled = true;

@@ -178,8 +178,8 @@ namespace ZalveLix.Classes
                         continue;
                     }
 
-                    //Check if failure count has been met
-                    if (mFailureCount >= mNumberOfFailuresAllowed)
+                    //Check if failure count has exceeded the failures allowed
+                    if (mFailureCount > mNumberOfFailuresAllowed)
                     {
                         mCycleTestIsRunning = false;
                         mCurrentState = CycleTestStates.Completed_ERROR;
@@ -426,7 +426,7 @@ namespace ZalveLix.Classes
             }
 
             //One last check for an error
-            if(mFailureCount >= mNumberOfFailuresAllowed)
+            if(mFailureCount > mNumberOfFailuresAllowed)
             {
                 currentState = CycleTestStates.Error;
             }            

@@ -220,6 +220,7 @@ namespace ZalveLix.Classes
         public bool ResetHEXFilePointer()
         {
             mHEXFile.Close();
+            mHEXFile.LoadHexFile(mHEXFilePath);
             return true;
         }
 
