@@ -1,6 +1,10 @@
 // Stand-in for LibUsbDotNet, which no package registry serves. It holds only the members that
-// USBCommunication calls. There is no USB bus behind it: the notifier never raises OnDeviceNotify.
+// USBCommunication calls. Its notifier watches the serial port names every 500 ms and raises
+// OnDeviceNotify for each port that appears or goes away.
 using System;
+using System.IO.Ports;
+using System.Linq;
+using System.Threading;
 
 namespace LibUsbDotNet
 {
@@ -56,12 +60,59 @@ namespace LibUsbDotNet.DeviceNotify
     {
         public static IDeviceNotifier OpenDeviceNotifier()
         {
-            return new SilentDeviceNotifier();
+            return new PortNameNotifier();
         }
 
-        private class SilentDeviceNotifier : IDeviceNotifier
+        /// <summary>
+        /// From its first subscriber on, compares the port names with the ones seen last and keeps
+        /// the new list before it raises DeviceArrival or DeviceRemoveComplete for each change.
+        /// </summary>
+        private class PortNameNotifier : IDeviceNotifier
         {
-            public event EventHandler<DeviceNotifyEventArgs> OnDeviceNotify { add { } remove { } }
+            private readonly object mLock = new object();
+            private EventHandler<DeviceNotifyEventArgs> mHandlers;
+            private string[] mLastNames;
+            private Timer mTimer;
+
+            public event EventHandler<DeviceNotifyEventArgs> OnDeviceNotify
+            {
+                add
+                {
+                    lock (mLock)
+                    {
+                        if (mTimer == null)
+                        {
+                            mLastNames = SerialPort.GetPortNames();
+                            mTimer = new Timer(CheckPortNames, null, 500, 500);
+                        }
+                        mHandlers += value;
+                    }
+                }
+                remove { lock (mLock) { mHandlers -= value; } }
+            }
+
+            private void CheckPortNames(object state)
+            {
+                string[] names = SerialPort.GetPortNames();
+                string[] lastNames;
+                EventHandler<DeviceNotifyEventArgs> handlers;
+                lock (mLock)
+                {
+                    lastNames = mLastNames;
+                    mLastNames = names;
+                    handlers = mHandlers;
+                }
+                foreach (string name in names.Except(lastNames))
+                    Raise(handlers, name, EventType.DeviceArrival);
+                foreach (string name in lastNames.Except(names))
+                    Raise(handlers, name, EventType.DeviceRemoveComplete);
+            }
+
+            private void Raise(EventHandler<DeviceNotifyEventArgs> handlers, string name, EventType eventType)
+            {
+                if (handlers != null)
+                    handlers(this, new DeviceNotifyEventArgs { Object = name, Device = new UsbDeviceNotifyInfo { Name = name }, EventType = eventType });
+            }
         }
     }
 }
