@@ -1,10 +1,9 @@
 // Stand-in for DynamicDataDisplay, the chart library, which no package registry serves. It holds
-// only the members that ZalveLix calls. It keeps the chart's data, graphs and restrictions but
+// only the members that ZalveLix calls. It keeps the chart's data, children and restrictions but
 // draws nothing: it is a renderer.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
@@ -64,19 +63,13 @@ namespace Microsoft.Research.DynamicDataDisplay
 
     public class LineGraph
     {
-        public LineGraph(IPointDataSource dataSource)
-        {
-            DataSource = dataSource;
-        }
-
-        public IPointDataSource DataSource { get; private set; }
     }
 
     public static class Plotter2DExtensions
     {
         public static LineGraph AddLineGraph(this ChartPlotter plotter, IPointDataSource dataSource, Color color, double thickness, string description)
         {
-            LineGraph graph = new LineGraph(dataSource);
+            LineGraph graph = new LineGraph();
             plotter.Children.Add(graph);
             return graph;
         }
@@ -87,14 +80,10 @@ namespace Microsoft.Research.DynamicDataDisplay.DataSources
 {
     public interface IPointDataSource
     {
-        IEnumerable<Point> GetPoints();
     }
 
     public class ObservableDataSource<T> : IPointDataSource
     {
-        private Func<T, double> mXMapping;
-        private Func<T, double> mYMapping;
-
         public ObservableDataSource()
         {
             Collection = new ObservableCollection<T>();
@@ -102,25 +91,19 @@ namespace Microsoft.Research.DynamicDataDisplay.DataSources
 
         public ObservableCollection<T> Collection { get; private set; }
 
+        // Only drawing uses the mappings, and this stand-in draws nothing.
         public void SetXMapping(Func<T, double> mapping)
         {
-            mXMapping = mapping;
         }
 
         public void SetYMapping(Func<T, double> mapping)
         {
-            mYMapping = mapping;
         }
 
         // Adds the item on the dispatcher's thread, which owns the collection.
         public void AppendAsync(Dispatcher dispatcher, T item)
         {
             dispatcher.BeginInvoke((Action)(() => Collection.Add(item)));
-        }
-
-        public IEnumerable<Point> GetPoints()
-        {
-            return Collection.Select(item => new Point(mXMapping(item), mYMapping(item))).ToList();
         }
     }
 }
@@ -131,10 +114,7 @@ namespace Microsoft.Research.DynamicDataDisplay.Charts
     {
         public MarkerPointsGraph(IPointDataSource dataSource)
         {
-            DataSource = dataSource;
         }
-
-        public IPointDataSource DataSource { get; private set; }
     }
 
     public class HorizontalLine

@@ -19,12 +19,7 @@ namespace LibUsbDotNet.Main
     {
         public UsbDeviceFinder(int vid, int pid)
         {
-            Vid = vid;
-            Pid = pid;
         }
-
-        public int Vid { get; private set; }
-        public int Pid { get; private set; }
     }
 }
 
