@@ -35,6 +35,17 @@ namespace ZalveLix.Tests
         }
 
         [Fact]
+        public void WriteIntoAFullRingKeepsTheUnreadData()
+        {
+            var ring = new RingBuffer(4);
+            ring.Write(new byte[] { 1, 2, 3 });
+
+            Assert.Throws<System.OutOfMemoryException>(() => ring.Write(4));
+            Assert.Equal(3, ring.Count);
+            Assert.Equal(new byte[] { 1, 2, 3 }, ring.DisplayBuffer());
+        }
+
+        [Fact]
         public void GetStringDropsUnprintableBytes()
         {
             var ring = new RingBuffer(16);

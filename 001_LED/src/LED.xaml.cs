@@ -132,7 +132,7 @@ namespace LED
         public string BlinkONTime
         {
             get
-            { return "0:0:" + (mBlinkCycleTime - (mDutyCycle * mBlinkCycleTime)).ToString(); }
+            { return "0:0:" + (mDutyCycle * mBlinkCycleTime).ToString(); }
         }
 
         /// <summary>

@@ -172,8 +172,8 @@ namespace LEDPanelControl
         }
        
         /// <summary>
-        /// Appends one LED to the last row stack panel and opens a new row when that panel is empty
-        /// or holds a multiple of mNumberLEDsPerRow children. The name is used for lookups by name,
+        /// Appends one LED to the last row stack panel and opens a new row when that panel holds a
+        /// multiple of mNumberLEDsPerRow children. The name is used for lookups by name,
         /// and an empty displayname falls back to the name as the label. Insertion order fixes the
         /// bit index used by the mask methods.
         /// </summary>
@@ -187,6 +187,7 @@ namespace LEDPanelControl
                 sp = new StackPanel();
                 LEDStackPanel.Children.Add(sp);
                 sp.Name = "LEDRow1";                
+                sp.Orientation = this.mOrientation;
             }
 
             // set the last added stackpanel, this will be where the next LED
@@ -195,7 +196,7 @@ namespace LEDPanelControl
 
             // see if it is time to add another row, wich is another stackpanel, whose
             // Orientation is set to LEDPanel.mOrientation
-            if (sp.Children.Count % mNumberLEDsPerRow == 0)
+            if (sp.Children.Count > 0 && sp.Children.Count % mNumberLEDsPerRow == 0)
             {
                 sp = new StackPanel();
                 sp.Name = string.Format("LEDRow{0}", LEDStackPanel.Children.Count + 1);

@@ -113,15 +113,14 @@ namespace LanlaTro
             // Lock this to avoid data loss
             lock (mBufferLock)
             {
-                // The byte is stored and the write position advanced before the full check, so
-                // when it throws the write position already equals the read position and the
-                // buffer then reads as empty.
+                // Full when the next write position would meet the read position; the unread
+                // data stays as it is.
+                if (mReadPos == (mWritePos + 1) % mRingSize)
+                    throw new OutOfMemoryException("Ring buffer is full.");
+
                 mBuffer[mWritePos] = data;
                 // Wrap back around, if necessary
                 mWritePos = (mWritePos + 1) % mRingSize;
-
-                if (mReadPos == mWritePos)
-                    throw new OutOfMemoryException("Ring buffer is full.");
             
             }
             
