@@ -37,5 +37,22 @@ namespace ZalveLix.Tests
             hex.Close();
             File.Delete(path);
         }
+
+        [Fact]
+        public void VerifyFlashSkipsABlankLineAndRoundsTheEndUpToAWord()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllLines(path, new[] { ":020000041D00DD", ":03000000010203F7", ":00000001FF", "" });
+            var hex = new Hex();
+            hex.LoadHexFile(path);
+
+            hex.VerifyFlash(out uint start, out uint length, out uint crc);
+
+            Assert.Equal(0x9D000000u, start);
+            Assert.Equal(4u, length);
+            Assert.Equal(hex.CalculateCrc(new byte[] { 1, 2, 3, 0xFF }, 0, 4), crc);
+            hex.Close();
+            File.Delete(path);
+        }
     }
 }

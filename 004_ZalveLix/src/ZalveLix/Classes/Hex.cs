@@ -343,6 +343,9 @@ namespace ZalveLix.Classes
             {
                 //1. Read the record from the file.
                 rcvBuffer = GetNextHexRecord();
+                // A blank or non-record line gives no record and is skipped.
+                if (rcvBuffer == null)
+                    continue;
                 //2. parse the record
                 r.RecDataLen = rcvBuffer[0];
                 r.RecType = rcvBuffer[3];
@@ -385,7 +388,7 @@ namespace ZalveLix.Classes
 
                     // extended segment address
                     case EXT_SEG_ADRS_RECORD: 
-                        r.ExtSegAddress = (((UInt32)r.Data[0] << 16) & 0xff0000) | (((UInt32)r.Data[1] << 8) & 0xff00);
+                        r.ExtSegAddress = (((UInt32)r.Data[0] << 12) & 0xff000) | (((UInt32)r.Data[1] << 4) & 0xff0);
                         r.ExtLinAddress = 0;
                         break;
 
@@ -403,7 +406,7 @@ namespace ZalveLix.Classes
             }
             //align the addresses with the flash writes
             r.MinAddress -= r.MinAddress % 4;
-            r.MaxAddress += r.MaxAddress % 4;
+            r.MaxAddress += (4 - r.MaxAddress % 4) % 4;
             // set the address ranges out
             programLength = r.MaxAddress - r.MinAddress;
             startAddress = r.MinAddress;
