@@ -87,15 +87,16 @@ namespace ZalveLix.Classes
         }
 
         /// <summary>
-        /// Counters are reset here, so the same instance can be run again. Each call starts a new
-        /// worker thread, so calling it while a run is active leaves two threads sharing the same
-        /// state.
+        /// Counters and the previous state are reset here, so the same instance can be run again.
+        /// Each call starts a new worker thread, so calling it while a run is active leaves two
+        /// threads sharing the same state.
         /// </summary>
         public void StartTestCycles()
         {
             CurrentErrorCount = 0;
             CurrentCycleCount = 0;
 
+            mPreviousState = CycleTestStates.Unknown;
             mStoppedByUser = false;
             mCycleTestIsRunning = true;
             mCurrentState = CycleTestStates.Started;
@@ -163,6 +164,7 @@ namespace ZalveLix.Classes
             bool BetweenCyclePause = false;
             long CycleRestTimeActual=0;
             bool HaltCounting = false;
+            bool FailureActive = false;
 
             while (mCycleTestIsRunning)
             {
@@ -206,7 +208,7 @@ namespace ZalveLix.Classes
                                     SELNEBEXModule.RoutineControlType.StartRoutine,
                                     mSELNEBEXModule.RIDSystemCycle);
                                 mNeedToDeploy = false;
-                                mCurrentCycleCount++;
+                                CurrentCycleCount++;
                             }
                             break;
 
@@ -238,7 +240,7 @@ namespace ZalveLix.Classes
                                             mSELNEBEXModule.RIDSystemCycle);
                                         timeoutWatch.Restart();
                                         mNeedToDeploy = false;//Added to address cycle count issue
-                                        mCurrentCycleCount++;
+                                        CurrentCycleCount++;
                                     }
                                 }
                                 else
@@ -292,12 +294,16 @@ namespace ZalveLix.Classes
                     }
 
                     //Check for module issues here - set state accordingly
-                    if (DetectFailures())
+                    // A failure is counted once when it appears, not again on each pass while it
+                    // lasts.
+                    bool failureDetected = DetectFailures();
+                    if (failureDetected && !FailureActive)
                     {
                         CurrentErrorCount++;
                         if (NewCycleFailureEvent != null)
                             NewCycleFailureEvent(this, new CycleTestErrorArgs(mCurrentState, mCurrentCycleCount, mFailureCount, mCycleTestIsRunning));
                     }
+                    FailureActive = failureDetected;
                     
                     
                     // Once the previous state is Completed_OK, the module feedback is no longer
@@ -328,10 +334,13 @@ namespace ZalveLix.Classes
                         BetweenCyclePause = false;
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    // The exception is thrown on the worker thread with nothing to catch it there.
-                    throw new Exception(string.Format("Cycle Test Error: {0}", ex.Message), ex);
+                    // An error in a pass ends the test as Completed_ERROR; thrown on this worker
+                    // thread it would end the program.
+                    mCycleTestIsRunning = false;
+                    mCurrentState = CycleTestStates.Completed_ERROR;
+                    OnNewCycleState(mCurrentState);
                 }
             }
         }
@@ -436,7 +445,7 @@ namespace ZalveLix.Classes
 
         /// <summary>
         /// Returns true only if every entry in every group matches the module's current value; the
-        /// first mismatch returns false. An empty list, or names that match no case, also give
+        /// first mismatch returns false. An empty list gives false; names that match no case give
         /// true.
         /// </summary>
         private bool DetectFailures()
@@ -445,7 +454,7 @@ namespace ZalveLix.Classes
             //to the current SELNEBEX feedback state
             //Once failure is detected, the method will return immediately
 
-            bool testOK = true;            
+            bool testOK = mCycleTestFailureList.Count > 0;
 
             //Check the compatibility check list for the current feedback "state"
             foreach(string key in mCycleTestFailureList.Keys)
