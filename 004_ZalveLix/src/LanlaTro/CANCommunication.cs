@@ -81,19 +81,19 @@ namespace LanlaTro
                 switch (ca.EventType)
                 {
                     case CANEventArgs.EventTypes.RECEIVE:
-                        NewMessageReceived.Invoke(sender, ca);
+                        NewMessageReceived?.Invoke(sender, ca);
                         break;
                     case CANEventArgs.EventTypes.SEND:
-                        NewMessageSent.Invoke(sender, ca);
+                        NewMessageSent?.Invoke(sender, ca);
                         break;
                     case CANEventArgs.EventTypes.FAULT:
-                        FaultMessageReceived.Invoke(sender, new FaultDataEvenArgs("Error"));
+                        FaultMessageReceived?.Invoke(sender, new FaultDataEvenArgs("Error"));
                         break;
                 }
             }
             else
             {
-                ConnectionLost.Invoke(this, new EventArgs());
+                ConnectionLost?.Invoke(this, new EventArgs());
             }
         }
 
@@ -106,7 +106,7 @@ namespace LanlaTro
             }
             else
             {
-                ConnectionLost.Invoke(this, new EventArgs());
+                ConnectionLost?.Invoke(this, new EventArgs());
             }
         }
                 

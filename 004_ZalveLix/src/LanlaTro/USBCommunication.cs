@@ -140,11 +140,13 @@ namespace LanlaTro
                 if (PortNameMonitorThread == null)
                 {
                     PortNameMonitorThread = new System.Threading.Thread(new System.Threading.ThreadStart(this.PortNameMonitor));
+                    PortNameMonitorThread.IsBackground = true;
                     PortNameMonitorThread.Start();
                 }
                 else if (PortNameMonitorThread.ThreadState == System.Threading.ThreadState.Aborted || PortNameMonitorThread.ThreadState == System.Threading.ThreadState.Stopped)
                 {
                     PortNameMonitorThread = new System.Threading.Thread(new System.Threading.ThreadStart(this.PortNameMonitor));
+                    PortNameMonitorThread.IsBackground = true;
                     PortNameMonitorThread.Start();
                 }
                 // Set only after the thread exists, so the monitor's first searches start from
@@ -164,8 +166,9 @@ namespace LanlaTro
         }
 
         /// <summary>
-        /// Never exits. Every 250 ms it searches while mGetPorts is set, and clears the flag once a
-        /// non-empty name is found, so the system queries stop until Connect asks again.
+        /// Never exits; it runs in the background, so it does not keep the program open. Every
+        /// 250 ms it searches while mGetPorts is set, and clears the flag once a non-empty name is
+        /// found, so the system queries stop until Connect asks again.
         /// </summary>
         private void PortNameMonitor()
         {
@@ -203,8 +206,8 @@ namespace LanlaTro
         }
 
         /// <summary>
-        /// Closes any open port, asks the monitor for a new search, then polls every 1 ms for up to
-        /// 5000 ms while the name is still empty.
+        /// Closes any open port, clears the last name and asks the monitor for a new search, then
+        /// polls every 1 ms for up to 5000 ms while the name is still empty.
         /// </summary>
         public void Connect()
         {
@@ -212,6 +215,7 @@ namespace LanlaTro
 
             if (mSerialPort.IsOpen) { mSerialPort.Close(); }
 
+            mPortName = "";
             mGetPorts = true;
 
             m_StopwatchTimer.Start();
@@ -235,13 +239,14 @@ namespace LanlaTro
             if (mSerialPort.PortName == "") { throw new System.IO.IOException("Error connecting to serial port. VMIQ serial port is not available."); }
 
             mSerialPort.Open();
+            UsbDeviceNotifier.OnDeviceNotify -= OnDeviceNotifyEvent;
             UsbDeviceNotifier.OnDeviceNotify += OnDeviceNotifyEvent;
         }
 
         /// <summary>
-        /// Writes to an open port only to provoke an IOException when the device is gone; only then
-        /// is the port disposed and closed. If the port still works, the text is sent and nothing
-        /// is closed.
+        /// Reads the open port's count of waiting bytes only to provoke an IOException when the
+        /// device is gone; only then is the port disposed and closed. If the port still works,
+        /// nothing is sent and nothing is closed.
         /// </summary>
         public void ResetConnection()
         {
@@ -249,7 +254,7 @@ namespace LanlaTro
             {
                 if (mSerialPort.IsOpen)
                 {
-                    mSerialPort.Write("Cause IO Exception");
+                    int bytesWaiting = mSerialPort.BytesToRead;
                 }
             }
             catch (IOException)
@@ -268,6 +273,7 @@ namespace LanlaTro
             try
             {
                 Connect();
+                UsbDeviceNotifier.OnDeviceNotify -= OnDeviceNotifyEvent;
                 UsbDeviceNotifier.OnDeviceNotify += OnDeviceNotifyEvent;
             }
             catch (Exception e)
@@ -284,8 +290,8 @@ namespace LanlaTro
         //-------------------------------------------------------------------------
         public void Stop()
         {
-            // Close runs on its own thread, so Stop returns at once; an exception from ClosePort
-            // is raised on that thread, not to Stop's caller.
+            // Close runs on its own thread, so Stop returns at once; a failed close is reported to
+            // the FaultMessageReceived listeners.
             Thread CloseThread = new Thread(this.ClosePort);
             CloseThread.Start();
         }
@@ -298,7 +304,8 @@ namespace LanlaTro
             }
             catch (Exception e)
             {
-                throw new System.IO.IOException("USB ClosePort() Error", e);
+                if (FaultMessageReceived != null)
+                    FaultMessageReceived(this, new FaultDataEvenArgs("USB ClosePort() Error: " + e.Message));
             }
         }
 
@@ -334,7 +341,8 @@ namespace LanlaTro
         private void mSerialPort_ErrorReceivedEvent(object sender, SerialErrorReceivedEventArgs e)
         {
             // The error type in e is not passed on; listeners only receive the text "Error".
-            FaultMessageReceived(this, new FaultDataEvenArgs("Error"));
+            if (FaultMessageReceived != null)
+                FaultMessageReceived(this, new FaultDataEvenArgs("Error"));
         }
 
         //-------------------------------------------------------------------------
@@ -351,7 +359,8 @@ namespace LanlaTro
                 // NewMessageSent is raised only after a successful write; a failed write resets
                 // the connection instead.
                 mSerialPort.Write(USBPacket, 0, USBPacket.Length);
-                NewMessageSent(this, new USBEventArgs(USBPacket));
+                if (NewMessageSent != null)
+                    NewMessageSent(this, new USBEventArgs(USBPacket));
             }
             catch (Exception e1)
             {

@@ -562,11 +562,15 @@ namespace ZalveLix
         }
 
         /// <summary>
-        /// The flag is not consulted, so the finalizer path also disposes the bootloader and drops
-        /// every subscriber.
+        /// The flag is consulted only for closing an open link; the finalizer path also disposes
+        /// the bootloader and drops every subscriber.
         /// </summary>
         private void Dispose(bool flag)
         {
+            if (flag && mIsConnected)
+            {
+                Disconnect();
+            }
             // unsubscribe to events
             if (mBootloader != null)
             {
@@ -1326,8 +1330,8 @@ namespace ZalveLix
             {
                 return;
             }
-            // Both readings share one timestamp. The 12-hour "hh" format has no AM/PM marker.
-            mMotorDataTimestamp = string.Format("{0:yyyy/MM/dd hh:mm:ss:fff}", DateTime.Now);
+            // Both readings share one timestamp, on the 24-hour clock.
+            mMotorDataTimestamp = string.Format("{0:yyyy/MM/dd HH:mm:ss:fff}", DateTime.Now);
 
             if (mMotorData == null)
             {
@@ -1711,7 +1715,8 @@ namespace ZalveLix
 
         private void ParseFaultData(FaultDataEvenArgs e)
         {
-            NewFaultData(this, e);
+            if (NewFaultData != null)
+                NewFaultData(this, e);
         }
 
         private void AppendDataLog(string DataLogMsg)
@@ -1981,7 +1986,7 @@ namespace ZalveLix
                 {
                     // For example, 2 data bytes give a size of 4 + 2 = 6, which fits. Packet[0]
                     // here is the whole first byte, with the type nibble included.
-                    if ((Packet[0] + RoutineData.Length) <= 8) // Make sure the data will fit in the packet, if so, add packet
+                    if ((Packet[0] + RoutineData.Length) <= 7) // Make sure the data will fit in the packet, if so, add packet
                     {
                         for (int i = 0; i < RoutineData.Length; i++)
                         {
@@ -2502,10 +2507,12 @@ namespace ZalveLix
                                     for (int k = 1; k < 8; k++)
                                     {
                                         mSELNEBEXModule.mParamDataMultiPacketDataPos++;
-                                        // On completion the buffer is copied to mParamDataPacket
-                                        // and success is flagged. Bytes past the declared size in
-                                        // the last frame are discarded.
-                                        if (mSELNEBEXModule.mParamDataMultiPacketDataPos > mSELNEBEXModule.mParamDataMultiPacketDataSize - 1)
+                                        mSELNEBEXModule.mParamDataMultiPacket[mSELNEBEXModule.mParamDataMultiPacketDataPos] = canFrame.Data[k];
+                                        // Once the byte at the declared size is stored, the buffer
+                                        // is copied to mParamDataPacket and success is flagged.
+                                        // Bytes past the declared size in the last frame are
+                                        // discarded.
+                                        if (mSELNEBEXModule.mParamDataMultiPacketDataPos >= mSELNEBEXModule.mParamDataMultiPacketDataSize - 1)
                                         {
                                             mSELNEBEXModule.mParamDataPacket = new byte[mSELNEBEXModule.mParamDataMultiPacket.Length];
                                             Array.Copy(mSELNEBEXModule.mParamDataMultiPacket, mSELNEBEXModule.mParamDataPacket, mSELNEBEXModule.mParamDataMultiPacket.Length);
@@ -2516,7 +2523,6 @@ namespace ZalveLix
                                             mSELNEBEXModule.mSIDReadDataByIDRes = true;
                                             break;
                                         }
-                                        mSELNEBEXModule.mParamDataMultiPacket[mSELNEBEXModule.mParamDataMultiPacketDataPos] = canFrame.Data[k];
                                     }
                                 }
                                 else
@@ -2618,9 +2624,9 @@ namespace ZalveLix
                         mSELNEBEXModule.mSIDSentInFirstFrame = canFrame.Data[2];
                         switch (mSELNEBEXModule.mSIDSentInFirstFrame)
                         {
-                            // The data-transfer session is keyed on the exit SID at byte 2 of a
-                            // first frame.
-                            case SID_DATA_TRANSFER_EXIT_REQ:
+                            // The data-transfer session is keyed on the transfer SID at byte 2
+                            // of a first frame.
+                            case SID_DATA_TRANSFER_REQ:
                                 mSELNEBEXModule.mDataTransferMultiPacketFrameSeq = 0;
                                 mSELNEBEXModule.mDataTransferMultiPacketSession = true;
                                 mSELNEBEXModule.mDataTransferMultiPacketSucceed = false;
@@ -2659,7 +2665,8 @@ namespace ZalveLix
 
             public void CAN_ConnectionLost(object sender, EventArgs e)
             {
-                mSELNEBEXModule.ConnectionLost(this, e);
+                if (mSELNEBEXModule.ConnectionLost != null)
+                    mSELNEBEXModule.ConnectionLost(this, e);
             }
         }
 
@@ -3009,7 +3016,8 @@ namespace ZalveLix
                                 for (int k = 1; k < 8 && k < e.USBPacket.Length; k++)
                                 {
                                     mSELNEBEXModule.mParamDataMultiPacketDataPos++;
-                                    if (mSELNEBEXModule.mParamDataMultiPacketDataPos > mSELNEBEXModule.mParamDataMultiPacketDataSize - 1)
+                                    mSELNEBEXModule.mParamDataMultiPacket[mSELNEBEXModule.mParamDataMultiPacketDataPos] = e.USBPacket[k];
+                                    if (mSELNEBEXModule.mParamDataMultiPacketDataPos >= mSELNEBEXModule.mParamDataMultiPacketDataSize - 1)
                                     {
                                         mSELNEBEXModule.mParamDataPacket = new byte[mSELNEBEXModule.mParamDataMultiPacket.Length];
                                         Array.Copy(mSELNEBEXModule.mParamDataMultiPacket, mSELNEBEXModule.mParamDataPacket, mSELNEBEXModule.mParamDataMultiPacket.Length);
@@ -3020,7 +3028,6 @@ namespace ZalveLix
                                         mSELNEBEXModule.mSIDReadDataByIDRes = true;
                                         break;
                                     }
-                                    mSELNEBEXModule.mParamDataMultiPacket[mSELNEBEXModule.mParamDataMultiPacketDataPos] = e.USBPacket[k];
                                 }
                             }
                             else
@@ -3127,7 +3134,7 @@ namespace ZalveLix
                         mSELNEBEXModule.mSIDSentInFirstFrame = e.USBPacket[2];
                         switch (mSELNEBEXModule.mSIDSentInFirstFrame)
                         {
-                            case SID_DATA_TRANSFER_EXIT_REQ:
+                            case SID_DATA_TRANSFER_REQ:
                                 mSELNEBEXModule.mDataTransferMultiPacketFrameSeq = 0;
                                 mSELNEBEXModule.mDataTransferMultiPacketSession = true;
                                 mSELNEBEXModule.mDataTransferMultiPacketSucceed = false;
@@ -3181,7 +3188,8 @@ namespace ZalveLix
                     if (swConnectionTimeout.ElapsedMilliseconds > mUSBConnectionWaitTime && mSELNEBEXModule.IsConnected && !mVMIQIsTimedOut)
                     {
                         mSELNEBEXModule.IsConnected = false;
-                        mSELNEBEXModule.ConnectionLost(this, e);
+                        if (mSELNEBEXModule.ConnectionLost != null)
+                            mSELNEBEXModule.ConnectionLost(this, e);
                         mVMIQIsTimedOut = true;
                     }
                 }
@@ -3198,7 +3206,8 @@ namespace ZalveLix
                     swConnectionTimeout.Stop();
                     mVMIQIsTimedOut = false;
                     mSELNEBEXModule.IsConnected = true;                    
-                    mSELNEBEXModule.ConnectionReconnect(this, e);
+                    if (mSELNEBEXModule.ConnectionReconnect != null)
+                        mSELNEBEXModule.ConnectionReconnect(this, e);
                 }
             }
 
