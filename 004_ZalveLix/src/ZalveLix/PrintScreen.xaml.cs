@@ -99,8 +99,8 @@ namespace ZalveLix
 		}
 
 		/// <summary>
-		/// Marking every key as handled keeps the printed notes read-only while still showing them
-		/// in a normal text box.
+		/// Marks every key as handled. Typed text arrives as text input, not through KeyDown, so
+		/// IsReadOnly on the box is what keeps the printed notes read-only.
 		/// </summary>
 		private void txtVisitNotesPrint_KeyDown(object sender, KeyEventArgs e)
 		{
@@ -147,8 +147,14 @@ namespace ZalveLix
 				// window to a fixed 1100 by 850 landscape layout at 90 percent scale.
 				if (cap.PageImageableArea.ExtentWidth < cap.PageImageableArea.ExtentHeight)
 				{
-					scale = Math.Min(cap.PageImageableArea.ExtentWidth / gDiagDataGridPrint.ActualHeight,
-										cap.PageImageableArea.ExtentHeight / gDiagDataGridPrint.ActualWidth);
+					scale = Math.Min(cap.PageImageableArea.ExtentWidth / gDiagDataGridPrint.ActualWidth,
+										cap.PageImageableArea.ExtentHeight / gDiagDataGridPrint.ActualHeight);
+					// A grid larger than the printable area is scaled down to fit it.
+					if (scale < 1)
+					{
+						gDiagDataGridPrint.LayoutTransform = new ScaleTransform(scale, scale);
+						gDiagDataGridPrint.UpdateLayout();
+					}
 				}
 				else
 				{

@@ -1018,9 +1018,7 @@ namespace ZalveLix
                 mMonitor = true;
                 mTimeoutStopWatch.Restart();
 
-                // "hh" is a 12-hour clock with no AM/PM, so a morning and an evening timestamp
-                // with the same digits look identical.
-                mDataLogItem.LogDateTime = string.Format("{0:yyyy/MM/dd hh:mm:ss:fff}", System.DateTime.Now);
+                mDataLogItem.LogDateTime = string.Format("{0:yyyy/MM/dd HH:mm:ss:fff}", System.DateTime.Now);
                 LoadParameterData();
                 mDataLogItem.Mileage = "";
                 mDataLogItem.CustomerName = "";
@@ -1129,7 +1127,7 @@ namespace ZalveLix
                 if (isValid)
                 {
                     mConnected = true;
-                    mDataLogItem.LogDateTime = string.Format("{0:yyyy/MM/dd hh:mm:ss:fff}", System.DateTime.Now);
+                    mDataLogItem.LogDateTime = string.Format("{0:yyyy/MM/dd HH:mm:ss:fff}", System.DateTime.Now);
                     LoadParameterData();
                     mDataLogItem.Mileage = "";
                     mDataLogItem.CustomerName = "";
@@ -1201,7 +1199,7 @@ namespace ZalveLix
                 mCycleLogSummaryFile = string.Format("{0}\\CycleLogSummary_{1}_{2}.log", mLogPath, txtCycleTestName.Text, DateTime.Now.Ticks);
                 System.IO.File.Create(mCycleLogSummaryFile).Close();
             }
-            AppendCycleLogSummary(string.Format("Started at: {0:yyyy/MM/dd hh:mm:ss}", System.DateTime.Now), ApplicationLogFormat.Normal);
+            AppendCycleLogSummary(string.Format("Started at: {0:yyyy/MM/dd HH:mm:ss}", System.DateTime.Now), ApplicationLogFormat.Normal);
             AppendCycleLogSummary(string.Format("Logging Rate: {0}", mSELNEBEXModule.TesterPresentSignalCycle), ApplicationLogFormat.Normal);
 
             // FirstOrDefault(...).Value throws if no parameter called vin, model, or either
@@ -1229,10 +1227,10 @@ namespace ZalveLix
             {
                 if (!System.IO.Directory.Exists(mLogPath)) { System.IO.Directory.CreateDirectory(mLogPath); }
                 mCycleLogFile = string.Format("{0}\\CycleLog_{1}_{2}.log", mLogPath, txtCycleTestName.Text, DateTime.Now.Ticks);
-                System.IO.File.Create(mCycleLogFile);
+                System.IO.File.Create(mCycleLogFile).Close();
             }
             AppendCycleLog(ApplicationLogType.Header, mCycleLogFile);
-            AppendCycleLog(ApplicationLogType.Header, string.Format("Started at: {0:yyyy/MM/dd hh:mm:ss}", System.DateTime.Now));
+            AppendCycleLog(ApplicationLogType.Header, string.Format("Started at: {0:yyyy/MM/dd HH:mm:ss}", System.DateTime.Now));
             AppendCycleLog(ApplicationLogType.Header, string.Format("Logging Rate: {0}", mSELNEBEXModule.TesterPresentSignalCycle));
 
             AppendCycleLog(ApplicationLogType.Header, string.Format("VIN| {0}", mSELNEBEXModule.ParamDataSet.FirstOrDefault(p => p.Name.ToLower() == "vin").Value));
@@ -1261,7 +1259,7 @@ namespace ZalveLix
             }
 
             AppendAppLog(ApplicationLogType.Header, mAppLogFile);
-            AppendAppLog(ApplicationLogType.Header, string.Format("Started at: {0:yyyy/MM/dd hh:mm:ss}", System.DateTime.Now));
+            AppendAppLog(ApplicationLogType.Header, string.Format("Started at: {0:yyyy/MM/dd HH:mm:ss}", System.DateTime.Now));
             AppendAppLog(ApplicationLogType.Header, string.Format("Logging Rate: {0}", mSELNEBEXModule.TesterPresentSignalCycle));
 
             AppendAppLog(ApplicationLogType.Header, string.Format("VIN| {0}", mSELNEBEXModule.ParamDataSet.FirstOrDefault(p => p.Name.ToLower() == "vin").Value));
@@ -1432,7 +1430,7 @@ namespace ZalveLix
             string sDataLogMsg;
             if (DataLogType != DataLogType.Header)
             {
-                sDataLogMsg = String.Format("{0:yyyy/MM/dd hh:mm:ss:fff}", System.DateTime.Now) + "|" + DataLogMsg;
+                sDataLogMsg = String.Format("{0:yyyy/MM/dd HH:mm:ss:fff}", System.DateTime.Now) + "|" + DataLogMsg;
             }
             else
             {
@@ -1496,7 +1494,7 @@ namespace ZalveLix
             string sAppLogMsg;
             if (AppLogType != ApplicationLogType.Header)
             {
-                sAppLogMsg = String.Format("{0:yyyy/MM/dd hh:mm:ss}", System.DateTime.Now) + "| " + AppLogMsg;
+                sAppLogMsg = String.Format("{0:yyyy/MM/dd HH:mm:ss}", System.DateTime.Now) + "| " + AppLogMsg;
             }
             else
             {
@@ -1558,7 +1556,7 @@ namespace ZalveLix
 
             if (cycleLogType != ApplicationLogType.Header)
             {
-                cycleLogMsg = String.Format("{0:yyyy/MM/dd hh:mm:ss}", System.DateTime.Now) + "| " + cycleLogMsg;
+                cycleLogMsg = String.Format("{0:yyyy/MM/dd HH:mm:ss}", System.DateTime.Now) + "| " + cycleLogMsg;
             }
             lock (ThreadLock)
             {
@@ -1880,9 +1878,8 @@ namespace ZalveLix
                     // 12.345 on the amp-scaled axis.
                     mRampMotorData.AppendAsync(this.Dispatcher, new MotorData(mRampMotorDataX, Math.Round(e.MotorData.CurrentValue / 1000.0, 3), e.MotorData.TimeValueString, SELNEBEXModule.MotorType.Ramp));
                 }
-                // After a flush the buffer is empty again, so this also adds the same sample to
-                // the buffer; it is then plotted a second time on the next flush.
-                if (mRampMotorDataBuffer.Count < mRampMotorDataBuffer.Capacity)
+                // Otherwise the sample waits in the buffer for the next flush.
+                else if (mRampMotorDataBuffer.Count < mRampMotorDataBuffer.Capacity)
                 {
                     mRampMotorDataBuffer.Add(new MotorData(mRampMotorDataX, Math.Round(e.MotorData.CurrentValue / 1000.0, 3), e.MotorData.TimeValueString, SELNEBEXModule.MotorType.Ramp));
                 }
@@ -1895,7 +1892,7 @@ namespace ZalveLix
                     FlushMotorDataBuffer(SELNEBEXModule.MotorType.Kneel);
                     mKneelMotorData.AppendAsync(this.Dispatcher, new MotorData(mKneelMotorDataX, Math.Round(e.MotorData.CurrentValue / 1000.0, 3), e.MotorData.TimeValueString, SELNEBEXModule.MotorType.Kneel));
                 }
-                if (mKneelMotorDataBuffer.Count < mKneelMotorDataBuffer.Capacity)
+                else if (mKneelMotorDataBuffer.Count < mKneelMotorDataBuffer.Capacity)
                 {
                     mKneelMotorDataBuffer.Add(new MotorData(mKneelMotorDataX, Math.Round(e.MotorData.CurrentValue / 1000.0, 3), e.MotorData.TimeValueString, SELNEBEXModule.MotorType.Kneel));
                 }
@@ -1983,20 +1980,24 @@ namespace ZalveLix
         }
 
         /// <summary>
-        /// Runs on the module's thread; the connect methods it calls use Dispatcher.Invoke for the
-        /// UI work they need.
+        /// Runs on the module's thread, so the connect methods, which set the views and charts,
+        /// run on the UI thread.
         /// </summary>
         private void mSELNEBEXModule_ConnectionReconnect(object sender, EventArgs e)
         {
-            switch (SelectedMenu)
-            {
-                case ServiceMenu.Monitor:
-                    ConnectToMonitor();
-                    break;
-                case ServiceMenu.Reflash:
-                    ConnectToReflash();
-                    break;
-            }
+            this.Dispatcher.Invoke(DispatcherPriority.Normal,
+                (Action)(() =>
+                {
+                    switch (SelectedMenu)
+                    {
+                        case ServiceMenu.Monitor:
+                            ConnectToMonitor();
+                            break;
+                        case ServiceMenu.Reflash:
+                            ConnectToReflash();
+                            break;
+                    }
+                }));
             mConnectionLost = false;
         }
 
@@ -2126,12 +2127,10 @@ namespace ZalveLix
                 #region Bootloader Mode
                 if (e.Message.Contains("bootloader READ_BOOT_INFO ok"))
                 {
-                    // This line touches the progress bar from the sender's thread, outside the
-                    // Invoke below.
-                    pgReflash.Value = pgReflash.Minimum;
                     this.Dispatcher.Invoke(DispatcherPriority.Normal,
                         (Action)(() =>
                         {
+                            pgReflash.Value = pgReflash.Minimum;
                             if (!mReflash)
                             {
                                 if (MessageBox.Show("VMIQ is connected but does not contain a program. Would you like to REFLASH the VMIQ with a new program now?",
@@ -3541,7 +3540,7 @@ namespace ZalveLix
                    lblCurrentCycleState.Content = string.Format("Cycle Failure: {0} Cycle Count: {1} Error Count: {2}", e.CycleTestState.ToString(), e.CurrentCycleCount, e.CurrentErrorCount);
                    if (CycleLog)
                    {
-                       string currentTime = string.Format("{0:yyyy/MM/dd hh:mm:ss} ", DateTime.Now);
+                       string currentTime = string.Format("{0:yyyy/MM/dd HH:mm:ss} ", DateTime.Now);
                        AppendCycleLogSummary(string.Format("{0} Cycle Failure: {1} Cycle Count: {2} Error Count: {3}", currentTime, e.CycleTestState.ToString(), e.CurrentCycleCount, e.CurrentErrorCount), ApplicationLogFormat.Normal);
                    }
                }));
@@ -3562,7 +3561,7 @@ namespace ZalveLix
 
                    if (CycleLog)
                    {
-                       string currentTime = string.Format("{0:yyyy/MM/dd hh:mm:ss} ", DateTime.Now);
+                       string currentTime = string.Format("{0:yyyy/MM/dd HH:mm:ss} ", DateTime.Now);
                        AppendCycleLogSummary(string.Format("{0}   {1}   {2}   {3}  {4}   {5}", currentTime, lblCurrentCycleState.Content, lblCycleTest_CurrentCycleCount.Content, lblCycleTest_FailureCount.Content, lblCycleTest_TotalKneelCount.Content, lblCycleTest_TotalRampCount.Content), ApplicationLogFormat.Normal);
 
                    }

@@ -120,6 +120,9 @@ namespace ZalveLix.Classes
         private void Dispose(bool flag)
         {
             NewBootloaderEvent = null;
+            mParent.ConnectionLost -= SELNEBEXModule_ConnectionLost;
+            mParent.ConnectionReconnect -= SELNEBEXModule_ConnectionReconnect;
+            mParent.NewBootloaderMessage -= parent_NewBootloaderMessage;
         }
 
 //New bootloader event handler
