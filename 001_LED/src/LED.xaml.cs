@@ -1,9 +1,5 @@
 using System.ComponentModel;
-using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
 
 namespace LED
 {
@@ -157,7 +153,7 @@ namespace LED
         }
 
         /// <summary>
-        /// Used when creating the blinking animation, defines how long the LED remains off during each period of on/off time
+        /// Used when creating the blinking animation, defines how long the entire on/off cycle lasts
         /// </summary>
         public string BlinkCycletime
         {
