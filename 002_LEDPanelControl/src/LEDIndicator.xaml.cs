@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media.Animation;
 using System.ComponentModel;
 using LED;
 
@@ -37,7 +36,6 @@ namespace LEDPanelControl
             // resolve against this instance.
             mLEDControl.DataContext = mLEDControl;            
             spLEDIndicator.Children.Add(mLEDControl);
-            mLEDControl.VerticalAlignment = VerticalAlignment.Bottom;
         }
 
         /// <summary>
@@ -54,7 +52,7 @@ namespace LEDPanelControl
         public string LEDLabel
         {
             get { 
-                return lblLED.Text.ToString(); 
+                return lblLED.Text; 
             }
             set { 
                 // Raises LEDLabel after the text box is updated, so listeners read the new value.

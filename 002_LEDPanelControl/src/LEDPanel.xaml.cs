@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Media;
 using System.ComponentModel;
 using LED;
 
@@ -50,7 +48,7 @@ namespace LEDPanelControl
         string mPanelCaption = "";
         int mNumberLEDsPerRow = 1;
         int mNumberOfLEDs = 1;
-        Orientation mOrientation = System.Windows.Controls.Orientation.Vertical;
+        Orientation mOrientation = Orientation.Vertical;
         List<LEDIndicator> mLEDIndicators;
      
         /// <summary>
@@ -224,20 +222,20 @@ namespace LEDPanelControl
         /// </summary>
         public void SetLEDColor(UInt64 map, LEDControl.LEDColor color)
         {
-            UInt64 visitor = 0x1;
+            UInt64 bit = 0x1;
 
             for (int idx = 0; idx < mLEDIndicators.Count; idx++)
             {
-                if ((visitor & map) > 0)
+                if ((bit & map) > 0)
                     mLEDIndicators[idx].LED.Color = color;
-                visitor <<= 1;
+                bit <<= 1;
             }
         }
 
         public void SetLEDColor(string name, LEDControl.LEDColor color)
         {
             // find the LED with this LED name
-            LEDIndicator ledToSet = (LEDIndicator)mLEDIndicators.FirstOrDefault(p => p.Name == name);
+            LEDIndicator ledToSet = mLEDIndicators.FirstOrDefault(p => p.Name == name);
             if (ledToSet != null)
                 ledToSet.LED.Color = color;
         }
@@ -371,15 +369,15 @@ namespace LEDPanelControl
         /// </summary>
         public void SetLEDStates(UInt64 map)
         {
-            UInt64 visitor = 0x1;
+            UInt64 bit = 0x1;
          
             for (int ledCount=0; ledCount < mLEDIndicators.Count; ledCount++)
             {
-                if ((visitor & map) > 0)
+                if ((bit & map) > 0)
                     mLEDIndicators[ledCount].LED.LEDStatus = LEDControl.LEDState.ON;
                 else
                     mLEDIndicators[ledCount].LED.LEDStatus = LEDControl.LEDState.OFF;
-                visitor <<= 1;
+                bit <<= 1;
             }
         }
 
