@@ -1,6 +1,4 @@
 using System;
-using System.Linq;
-using System.Threading;
 
 namespace LanlaTro
 {
@@ -154,9 +152,8 @@ namespace LanlaTro
                 //Iterates 
                 for (int i = 0; i < newBuffer.Length; ++i)
                 {
-                    int index = current;
+                    newBuffer[i] = mBuffer[current];
                     current = (current + 1) % mRingSize;
-                    newBuffer[i] = mBuffer[index];
 
                 }
 

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO.Ports;
-using System.Linq;
 using System.Management;
-using System.Runtime.CompilerServices;
 
 namespace LanlaTro
 {
@@ -69,8 +67,6 @@ namespace LanlaTro
             UpdatePortNames();
             // Bounded to 100 entries, so an Add blocks once 100 items wait unread.
             mNewData = new BlockingCollection<string>(100);
-            var readBufferSize = Port.ReadBufferSize;
-            var receivedBytesThreshold = Port.ReceivedBytesThreshold;
             // 0x8000 is 32768 slots, but the ring holds at most 32767 bytes because a full buffer
             // is reported as soon as write reaches read.
             mRingBuffer = new RingBuffer(0x8000);
@@ -118,12 +114,11 @@ namespace LanlaTro
                 catch { }
             }
 
-            var sb = stopBits;
             mSerialPort.PortName = portName;    // Set serial port name
             mSerialPort.BaudRate = baudRate;    // Set baud-rate
             mSerialPort.DataBits = dataBits;    // Set data bits
             mSerialPort.Parity = parity;        // Set parity
-            mSerialPort.StopBits = sb;          // Set stop bits
+            mSerialPort.StopBits = stopBits;    // Set stop bits
 
             // Attempt to connect to serial port, inform that it was a success or failure
             try
@@ -164,8 +159,7 @@ namespace LanlaTro
         {
             var buffer = mRingBuffer.DisplayBuffer();
             // Bytes above 127 decode to '?' under ASCII.
-            var ret = System.Text.Encoding.ASCII.GetString(buffer);
-            return ret;
+            return System.Text.Encoding.ASCII.GetString(buffer);
         }
 
         public byte[] DisplayBufferHEX()
