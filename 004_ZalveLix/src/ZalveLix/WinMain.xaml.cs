@@ -341,12 +341,10 @@ namespace ZalveLix
              
 
             // Baudrate Hashtable
-            int i = 0;
             mHtBaudrate = new Hashtable();
             foreach (CANDefinition.CANBaudrate c in Enum.GetValues(typeof(CANDefinition.CANBaudrate)))
             {
                 mHtBaudrate.Add(c.ToString().ToUpper().Replace("CAN_BAUD_", ""), (int)c);
-                i++;
             }
 
             //setup Ramp and Kneel motor ChartPlotter
@@ -1898,9 +1896,6 @@ namespace ZalveLix
                 }
             }
             // check if its at end of plot, then shift right
-            double value = e.MotorData.CurrentValue;
-            string time = e.MotorData.TimeValueString;
-
             this.Dispatcher.Invoke(DispatcherPriority.Normal,
                (Action)(() =>
                {
@@ -2412,7 +2407,6 @@ namespace ZalveLix
             {
                 param.Value = null;
             }
-            Stopwatch watch = new Stopwatch();
             #endregion
 
             #region if this is the first time, request all params in the Datagrid
@@ -2629,8 +2623,6 @@ namespace ZalveLix
         {
             if (mLogFilePlayerActive)
                 return;
-
-            Stopwatch watch = new Stopwatch(); 
 
             #region Write Parameter Data:
             // The value is sent as a 16-bit big-endian number; for example, 300 becomes 01 2C.
@@ -3442,7 +3434,6 @@ namespace ZalveLix
             else
             {
                 mMotorDataReq = true;
-                Button currentTestButton = (Button)sender;
                 mCycleTest.StopTestCycles();
                 btnDeploy.IsEnabled = true;
             }
@@ -3981,12 +3972,6 @@ namespace ZalveLix
 
         private void btnGetVanState_Click(object sender, RoutedEventArgs e)
         {
-            bool node1 = mSELNEBEXModule.DoorClose;
-            bool node2 = mSELNEBEXModule.DoorOpen;
-            bool node3 = mSELNEBEXModule.DoorEnable;
-            bool node4 = mSELNEBEXModule.RampIn;
-            bool node5 = mSELNEBEXModule.RampOut;
-            bool node6 = mSELNEBEXModule.RampEnable;
         }
 
         private void btnViewCycleLogs_Click(object sender, RoutedEventArgs e)
