@@ -527,8 +527,7 @@ namespace ZalveLix
             mSELNEBEXModule.DataTransferMultiPacketSession = false;
             foreach (ParamData param in mSELNEBEXModule.ParamDataSet)
             {
-                string name = param.Name;
-                if (name == "Battery_Voltage")
+                if (param.Name == "Battery_Voltage")
                 {
                     HexID = param.ID;
                 }
@@ -2439,8 +2438,7 @@ namespace ZalveLix
                             }
                             else
                             {
-                                ParamData val = mSELNEBEXModule.ParamDataSet.FirstOrDefault(p => p.Name.ToLower() == "vin");
-                                param.Value = val.Value;
+                                param.Value = mSELNEBEXModule.ParamDataSet.FirstOrDefault(p => p.Name.ToLower() == "vin").Value;
                             }
                         }
                         else
@@ -2532,8 +2530,7 @@ namespace ZalveLix
                         }
                         else
                         {
-                            ParamData val = mSELNEBEXModule.ParamDataSet.FirstOrDefault(p => p.Name.ToLower() == "vin");
-                            param.Value = val.Value;
+                            param.Value = mSELNEBEXModule.ParamDataSet.FirstOrDefault(p => p.Name.ToLower() == "vin").Value;
                         }
                     }
                     else
@@ -2570,10 +2567,9 @@ namespace ZalveLix
                                     ParamData softwareVersion = mSELNEBEXModule.ParamDataSet.Where(softareVersion => softareVersion.Name == "Software_Version_Number").FirstOrDefault();
                                     if (softwareVersion != null)
                                     {
-                                        ParamData ver = softwareVersion;
-                                        if (ver.Value != null && ver.Value.Length > 1)
+                                        if (softwareVersion.Value != null && softwareVersion.Value.Length > 1)
                                         {
-                                            string[] verSplits = ver.Value.Split(new char[] { '.' });
+                                            string[] verSplits = softwareVersion.Value.Split(new char[] { '.' });
                                             int majorVer = 0;
                                             int minorVer = 0;
                                             if (verSplits.Length > 1)
@@ -3116,11 +3112,10 @@ namespace ZalveLix
         {
             string typeToReset = Enum.GetName(typeof(SELNEBEXModule.CounterType), rampType);
 
-            var result = MessageBox.Show("You are about to reset   " + typeToReset + "   count. Would you like to proceed?",
+            return MessageBox.Show("You are about to reset   " + typeToReset + "   count. Would you like to proceed?",
                                 "Counter Reset",
                                 MessageBoxButton.YesNo,
                                 MessageBoxImage.Information);
-            return result;
         }
 
         private void btnResetRampServiceCount_Click(object sender, RoutedEventArgs e)
@@ -3980,8 +3975,7 @@ namespace ZalveLix
             dlg.InitialDirectory = mLogPath;
             dlg.CheckFileExists = true;
             dlg.ShowDialog();
-            string filename = dlg.FileName;
-            if (filename != "")
+            if (dlg.FileName != "")
             {
                 System.Diagnostics.Process.Start(dlg.FileName);
             }
