@@ -2517,7 +2517,7 @@ namespace ZalveLix
                     {
                         if (param.Type.ToLower() == "vehicle")
                         {
-                            if (param.Value == null || param.Value.ToString().Length != 17)
+                            if (param.Value == null || param.Value.Length != 17)
                             {
                                 foreach (KeyValuePair<string, VINData> kvp in mSELNEBEXModule.VINDataDic)
                                 {
