@@ -3236,7 +3236,7 @@ namespace ZalveLix
             }
             // 15 and 20 are the ramp and kneel current lines drawn at the same levels as the
             // HorizontalLines on the live chart.
-            PrintScreen winPrintScreen = new PrintScreen(RampMotorData, KneelMotorData, 15,20,Brushes.Red,Brushes.Orange, MOTOR_DATA_MIN_Y, MOTOR_DATA_MAX_Y, 0, mMaxMotorValueCountToPlot, mReviewParamDataSet, txtVisitNotesReview.Text, lblLogFile.Content.ToString(), txtVisitNotesReview.Text);
+            PrintScreen winPrintScreen = new PrintScreen(RampMotorData, KneelMotorData, 15,20,Brushes.Red,Brushes.Orange, MOTOR_DATA_MIN_Y, MOTOR_DATA_MAX_Y, MOTOR_DATA_MIN_X, mMaxMotorValueCountToPlot, mReviewParamDataSet, txtVisitNotesReview.Text, lblLogFile.Content.ToString(), txtVisitNotesReview.Text);
             winPrintScreen.ShowDialog();
             mIsPrinting = false;
         }
