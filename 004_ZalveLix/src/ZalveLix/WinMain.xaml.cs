@@ -3108,9 +3108,9 @@ namespace ZalveLix
         /// <summary>
         /// The counter name shown is the enum member's name.
         /// </summary>
-        private MessageBoxResult VerifyResetClick(SELNEBEXModule.CounterType rampType)
+        private MessageBoxResult VerifyResetClick(SELNEBEXModule.CounterType counterType)
         {
-            string typeToReset = Enum.GetName(typeof(SELNEBEXModule.CounterType), rampType);
+            string typeToReset = Enum.GetName(typeof(SELNEBEXModule.CounterType), counterType);
 
             return MessageBox.Show("You are about to reset   " + typeToReset + "   count. Would you like to proceed?",
                                 "Counter Reset",
