@@ -2564,7 +2564,7 @@ namespace ZalveLix
                             {
                                 if (!mNewparamsOKToRequest)
                                 {
-                                    ParamData softwareVersion = mSELNEBEXModule.ParamDataSet.Where(softareVersion => softareVersion.Name == "Software_Version_Number").FirstOrDefault();
+                                    ParamData softwareVersion = mSELNEBEXModule.ParamDataSet.Where(p => p.Name == "Software_Version_Number").FirstOrDefault();
                                     if (softwareVersion != null)
                                     {
                                         if (softwareVersion.Value != null && softwareVersion.Value.Length > 1)
