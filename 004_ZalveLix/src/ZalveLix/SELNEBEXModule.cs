@@ -2459,7 +2459,7 @@ namespace ZalveLix
                                     int dataSize = GetDataSizeFromFirstFrame(canFrame.Data);
                                     // Sizes below 5 are ignored, because the first frame alone
                                     // carries 5 payload bytes.
-                                    if (dataSize < 5 || canFrame.Data.Length < 8)
+                                    if (dataSize < 5 || canFrame.Data.Length < CAN_PACKETSIZE)
                                     {
                                         break;
                                     }
@@ -2504,7 +2504,7 @@ namespace ZalveLix
                                     // Each consecutive frame adds up to 7 bytes. For example, a
                                     // 12-byte payload is 5 bytes from the first frame plus 7 from
                                     // one consecutive frame.
-                                    for (int k = 1; k < 8; k++)
+                                    for (int k = 1; k < CAN_PACKETSIZE; k++)
                                     {
                                         mSELNEBEXModule.mParamDataMultiPacketDataPos++;
                                         mSELNEBEXModule.mParamDataMultiPacket[mSELNEBEXModule.mParamDataMultiPacketDataPos] = canFrame.Data[k];
@@ -2869,7 +2869,7 @@ namespace ZalveLix
                 // Packets longer than 8 bytes or empty are dropped. Byte 0 gives the payload
                 // length, so the forwarded copy is length+1 bytes. For example, 0x03 gives 4
                 // bytes.
-                if (e.USBPacket.Length == 0 || e.USBPacket.Length > 8) // the USB packet takes the first byte and reads the number of bytes to return
+                if (e.USBPacket.Length == 0 || e.USBPacket.Length > USB_PACKETSIZE) // the USB packet takes the first byte and reads the number of bytes to return
                 {
                     return;
                 }
@@ -3013,7 +3013,7 @@ namespace ZalveLix
                                 }
                                 // Also bounded by the packet length, since USB packets may be
                                 // shorter than 8 bytes.
-                                for (int k = 1; k < 8 && k < e.USBPacket.Length; k++)
+                                for (int k = 1; k < USB_PACKETSIZE && k < e.USBPacket.Length; k++)
                                 {
                                     mSELNEBEXModule.mParamDataMultiPacketDataPos++;
                                     mSELNEBEXModule.mParamDataMultiPacket[mSELNEBEXModule.mParamDataMultiPacketDataPos] = e.USBPacket[k];
