@@ -1,5 +1,4 @@
 using System;
-using ZalveLix;
 using ZalveLix._Utility;
 using System.Collections.ObjectModel;
 using System.IO;
@@ -15,7 +14,6 @@ using System.Diagnostics;
 using System.Text;
 using System.Windows.Controls;
 using LogFilePlayBack;
-using System.Drawing;
 using static LED.LEDControl;
 namespace ZalveLix
 {
