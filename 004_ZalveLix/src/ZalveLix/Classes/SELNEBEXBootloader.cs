@@ -133,11 +133,6 @@ namespace ZalveLix.Classes
 //**************************************************************************
         private void parent_NewBootloaderMessage(object sender, NewDataEventArgs e)
         {
-            UInt32 respLen;
-            byte[] tempRx = new byte[HEX_RX_BUFFER_SIZE];
-
-            respLen = (UInt32)e.DataPacket.Length;
-
             // Custom function to look for valid HEX frame
             BuildRxFrame(e.DataPacket);
 
@@ -563,7 +558,7 @@ namespace ZalveLix.Classes
         private void HandleResponse()
         {
             BootloaderCommands cmd = ((BootloaderCommands)mRxData[0]);
-            UInt32 crc, b;
+            UInt32 crc;
             UInt32 tempProgLength = 0;
             UInt16 rxCrc = 0;
             switch (cmd)
