@@ -666,14 +666,14 @@ namespace ZalveLix.Classes
     
         private void CopyArray(ref byte[] targetByteArray, UInt32 startIndex, byte[] byteArrayToCopy)
         {
-            if (targetByteArray.Length < (UInt32)startIndex + byteArrayToCopy.Length)
+            if (targetByteArray.Length < startIndex + byteArrayToCopy.Length)
             {
                 throw new ArgumentOutOfRangeException("CopyArray() Error: The targetByteArray is not large enough for byteArrayToCopy and the startIndex offset.");
             }
 
             for (Int32 i = 0; i < byteArrayToCopy.Length; i++)
             {
-                targetByteArray[i + (UInt32)startIndex] = byteArrayToCopy[i];
+                targetByteArray[i + startIndex] = byteArrayToCopy[i];
             }
         }
     }
