@@ -117,7 +117,7 @@ namespace ZalveLix.Classes
             GC.SuppressFinalize(this);
         }
 
-        private void Dispose(bool flag)
+        private void Dispose(bool disposing)
         {
             NewBootloaderEvent = null;
             mParent.ConnectionLost -= SELNEBEXModule_ConnectionLost;
