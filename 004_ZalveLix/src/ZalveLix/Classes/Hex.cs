@@ -316,7 +316,7 @@ namespace ZalveLix.Classes
                 }
             }
         };
-        private static byte[] VirtualFlash = new byte[5 * 1024 * 1024];
+        private static byte[] VirtualFlash = new byte[5 * MB];
 
         // Checksums the programmed HEX file, need to calculate the checksum for the number of expected bytes to program
         internal void VerifyFlash(out UInt32 startAddress, out UInt32 programLength, out UInt32 crc)
