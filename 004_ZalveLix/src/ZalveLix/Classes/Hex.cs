@@ -324,7 +324,7 @@ namespace ZalveLix.Classes
             T_HEX_RECORD r;
             byte[] rcvBuffer = new byte[255];
             r = new T_HEX_RECORD();
-            UInt32 temp;
+            UInt32 progAddress;
             UInt32 progFlashIndex;
 
             //fill the virtual flash with 0xffs
@@ -362,21 +362,21 @@ namespace ZalveLix.Classes
                         // Add Base address to record
                         r.Address = r.Address + r.ExtLinAddress + r.ExtSegAddress;//only 32 bits
 
-                        temp = PA_TO_KV0(r.Address);
-                        if (temp < BOOT_SECTOR_BEGIN)
+                        progAddress = PA_TO_KV0(r.Address);
+                        if (progAddress < BOOT_SECTOR_BEGIN)
                         {
                             //Use this for each 8-bit read
-                            if (r.MaxAddress < (temp + r.RecDataLen))
+                            if (r.MaxAddress < (progAddress + r.RecDataLen))
                             {
-                                r.MaxAddress = (temp + r.RecDataLen);
+                                r.MaxAddress = (progAddress + r.RecDataLen);
                             }
 
-                            if (r.MinAddress > (temp))
+                            if (r.MinAddress > (progAddress))
                             {
-                                r.MinAddress = (temp);
+                                r.MinAddress = (progAddress);
                             }
 
-                            progFlashIndex = PA_TO_VFA(temp);
+                            progFlashIndex = PA_TO_VFA(progAddress);
 
                             for (int j = 0; j < r.RecDataLen; j++)
                             {
