@@ -41,10 +41,10 @@ namespace ZalveLix
 
 			// The limit lines sit at fixed heights of 20 and 15; the rampLimit and kneelLimit
 			// arguments are not used for them.
-			HorizontalLine mkneelLimitLine = new HorizontalLine(20);
-			mkneelLimitLine.Stroke = kneelStroke;
-			HorizontalLine mrampLimitLine = new HorizontalLine(15);
-			mrampLimitLine.Stroke = rampStroke;
+			HorizontalLine kneelLimitLine = new HorizontalLine(20);
+			kneelLimitLine.Stroke = kneelStroke;
+			HorizontalLine rampLimitLine = new HorizontalLine(15);
+			rampLimitLine.Stroke = rampStroke;
 
 			//Create Labels
 			TextBlock kneelTextBlock = new TextBlock();
@@ -80,8 +80,8 @@ namespace ZalveLix
 			ChartMotorDataPrint1.Viewport.Restrictions.Add(viewRest);
 
 			//Add kneelLimitLine, rampLimitLine, kneelTextBlock, rampTextBlock to chart
-			ChartMotorDataPrint1.Children.Add(mkneelLimitLine);
-			ChartMotorDataPrint1.Children.Add(mrampLimitLine);
+			ChartMotorDataPrint1.Children.Add(kneelLimitLine);
+			ChartMotorDataPrint1.Children.Add(rampLimitLine);
 			ChartMotorDataPrint1.MainCanvas.Children.Add(kneelTextBlock);
 			ChartMotorDataPrint1.MainCanvas.Children.Add(rampTextBlock);
 			ChartMotorDataPrint1.AddLineGraph(rampData, Colors.Red, 2, "Ramp Motor");
