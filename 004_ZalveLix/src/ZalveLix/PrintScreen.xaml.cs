@@ -142,7 +142,6 @@ namespace ZalveLix
 				//Device info
 				PrintCapabilities cap = pd.PrintQueue.GetPrintCapabilities(pd.PrintTicket);
 				double scale;
-				double scaleWidth;
 				// A page narrower than it is tall is treated as portrait; a wider one switches the
 				// window to a fixed 1100 by 850 landscape layout at 90 percent scale.
 				if (cap.PageImageableArea.ExtentWidth < cap.PageImageableArea.ExtentHeight)
@@ -158,9 +157,6 @@ namespace ZalveLix
 				}
 				else
 				{
-					scaleWidth = Math.Min(cap.PageImageableArea.ExtentWidth / gDiagDataGridPrint.ActualWidth,
-							 cap.PageImageableArea.ExtentHeight / gDiagDataGridPrint.ActualHeight);
-
 					Width = 1100;
 					MaxWidth = 1100;
 					MinWidth = 1100;
