@@ -427,7 +427,6 @@ namespace LanlaTro
                     // "(" and then "COM7" once the last character is removed.
                     portName = props["Name"].Value.ToString();
                     comIndex = portName.IndexOf('(');
-                    int endIndex = portName.IndexOf(')');
                     string retVal = portName.Substring(comIndex + 1);
                     portName = retVal.Remove(retVal.Length - 1);
                     return portName;
