@@ -211,21 +211,21 @@ namespace LanlaTro
         /// </summary>
         public void Connect()
         {
-            Stopwatch m_StopwatchTimer = new Stopwatch();
+            Stopwatch stopwatch = new Stopwatch();
 
             if (mSerialPort.IsOpen) { mSerialPort.Close(); }
 
             mPortName = "";
             mGetPorts = true;
 
-            m_StopwatchTimer.Start();
+            stopwatch.Start();
             while (mPortName == "")
             {
-                if (m_StopwatchTimer.ElapsedMilliseconds >= 5000)
+                if (stopwatch.ElapsedMilliseconds >= 5000)
                 { break; }
                 System.Threading.Thread.Sleep(1);
             }
-            m_StopwatchTimer.Stop();
+            stopwatch.Stop();
 
             // Copied once so the checks and the assignment below all use the same value, even if
             // the monitor changes mPortName meanwhile.
