@@ -107,12 +107,12 @@ namespace ZalveLix
             openFileDialog1.Filter = "log file (*.log)|*.log";
             // Starts the dialog in the SELNEBEX folder under local application data if it exists,
             // otherwise in the user's documents folder.
-            string tempDirectory = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\SELNEBEX";
-            if (!System.IO.Directory.Exists(tempDirectory))
+            string initialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\SELNEBEX";
+            if (!System.IO.Directory.Exists(initialDirectory))
             {
-                tempDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                initialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             }
-            openFileDialog1.InitialDirectory = tempDirectory;
+            openFileDialog1.InitialDirectory = initialDirectory;
 
             if (openFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
