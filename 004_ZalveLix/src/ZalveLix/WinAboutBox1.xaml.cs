@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Navigation;
-using System.Windows.Xps.Packaging;
 using System.Xml;
 using System.IO;
 

@@ -13,7 +13,6 @@ using System.Windows.Threading;
 using Microsoft.Research.DynamicDataDisplay;
 using Microsoft.Research.DynamicDataDisplay.DataSources;
 using System.Xml.Serialization;
-using ZalveLix;
 
 namespace ZalveLix
 {
