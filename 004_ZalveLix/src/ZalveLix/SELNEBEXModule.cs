@@ -311,7 +311,7 @@ namespace ZalveLix
         {
             get { return mLEDDataSet; }
         }
-        public LanlaTroType LanlaTrounicationType
+        public LanlaTroType CommType
         {
             get { return mCommType; }
             set { mCommType = value; }

@@ -78,7 +78,7 @@ namespace ZalveLix.Classes
             mBootloaderMajorVersion = 0;
             mParent = parent;
 
-            if (mParent.LanlaTrounicationType == SELNEBEXModule.LanlaTroType.USB)
+            if (mParent.CommType == SELNEBEXModule.LanlaTroType.USB)
             {
                 //Listen for data from the bootloader.
                 parent.ConnectionLost += new SELNEBEXModule.ConnectionLostHandler(SELNEBEXModule_ConnectionLost);
@@ -86,7 +86,7 @@ namespace ZalveLix.Classes
                 parent.NewBootloaderMessage += new SELNEBEXModule.BootloaderMessageEventHandler(parent_NewBootloaderMessage);
                 
             }
-            else if (mParent.LanlaTrounicationType == SELNEBEXModule.LanlaTroType.CAN)
+            else if (mParent.CommType == SELNEBEXModule.LanlaTroType.CAN)
             {
                 throw new Exception("Attempting to use CAN interface for reflashing. This feature is not yet implemented.");
             }
